@@ -17,6 +17,14 @@ namespace Verse
         public abstract string ToStringFull { get; }
     }
 
+    public class NameSingle : Name
+    {
+        public string Name;
+        public NameSingle(string name) { Name = name; }
+        public override string ToStringShort => Name;
+        public override string ToStringFull => Name;
+    }
+
     public class NameTriple : Name
     {
         public string First, Nick, Last;
@@ -31,20 +39,34 @@ namespace Verse
         public Pawn pawn;
         public float Severity;
         public float BleedRate;
+        public float PainOffset;
+        public int ageTicks;
+        public bool Visible = true;
+        public bool tended;
+        public HediffStage CurStage;
+        public bool IsTended() => tended;
         public string Label => def?.label;
         public string LabelCap => Label.CapitalizeFirst();
     }
 
     public class HediffDef : Def { }
+    public class HediffStage { public bool lifeThreatening; }
+    public class Hediff_Injury : Hediff { }
 
     public class HediffSet
     {
         public List<Hediff> hediffs = new List<Hediff>();
         public float BleedRateTotal => hediffs.Sum(h => h.BleedRate);
+        public float PainTotal => Math.Min(1f, hediffs.Sum(h => h.PainOffset));
     }
 
     public class SummaryHealthHandler { public float SummaryHealthPercent = 1f; }
-    public class PawnCapacitiesHandler { }
+    public class PawnCapacityDef : Def { }
+    public class PawnCapacitiesHandler
+    {
+        public Dictionary<PawnCapacityDef, float> levels = new Dictionary<PawnCapacityDef, float>();
+        public float GetLevel(PawnCapacityDef def) => def != null && levels.TryGetValue(def, out var v) ? v : 1f;
+    }
 
     public class Pawn_HealthTracker
     {
@@ -143,7 +165,8 @@ namespace Verse
 namespace Verse.AI
 {
     public class MentalState { public MentalStateDef def; }
-    public class MentalStateDef : Def { }
+    public enum MentalStateCategory { Undefined, Sad, Aggro, Malicious, Misc }
+    public class MentalStateDef : Def { public MentalStateCategory category; }
 
     public class MentalBreaker
     {
@@ -158,7 +181,7 @@ namespace Verse.AI
         public Pawn_MindState(Pawn pawn) { mentalBreaker = new MentalBreaker(pawn); }
     }
 
-    public class Job { public JobDef def; public LocalTargetInfo targetA; }
+    public class Job { public JobDef def; public LocalTargetInfo targetA, targetB, targetC; }
     public class JobDef : Def { public string reportString; }
     public class Pawn_JobTracker { public Job curJob; }
 

@@ -19,6 +19,7 @@ namespace Verse
         public TechLevel techLevel;
         public Traversability passability;
         public bool IsWall;
+        public float fillPercent;
         public DesignationCategoryDef designationCategory;
     }
 
@@ -48,6 +49,7 @@ namespace Verse
     {
         public Thing Thing;
         public bool HasThing => Thing != null;
+        public IntVec3 Cell => Thing?.Position ?? IntVec3.Invalid;
         public GlobalTargetInfo(Thing thing) { Thing = thing; }
         public static implicit operator GlobalTargetInfo(Thing t) => new GlobalTargetInfo(t);
     }
@@ -67,6 +69,7 @@ namespace Verse
         public LookTargets(Thing t) { targets.Add(t); }
         public LookTargets(IEnumerable<Thing> things) { targets.AddRange(things.Select(t => new GlobalTargetInfo(t))); }
         public LookTargets(TargetInfo t) { targets.Add(t); }
+        public LookTargets(IEnumerable<TargetInfo> ts) { targets.AddRange(ts.Select(t => (GlobalTargetInfo)t)); }
         public bool Any => targets.Count > 0;
         public GlobalTargetInfo PrimaryTarget => targets.FirstOrDefault();
         public static implicit operator LookTargets(Thing t) => new LookTargets(t);
@@ -148,7 +151,45 @@ namespace RimWorld
 {
     public enum TechLevel { Undefined, Animal, Neolithic, Medieval, Industrial, Spacer, Ultra, Archotech }
 
-    public class FactionDef : Def { }
+    public class FactionDef : Def { public TechLevel techLevel; }
+    public class Building_Bed : Building { }
+    public class CompGlower : ThingComp { }
+    public enum Season { Spring, Summer, Fall, Winter }
+
+    public static class GenLocalDate
+    {
+        public static int HourOfDay(Map map) => (Find.TickManager.TicksGame + (map?.Tile ?? 0) % 360 / 15 * 2500) / 2500 % 24;
+        public static Season Season(Map map) => (Season)(Find.TickManager.TicksGame / GenDate.TicksPerDay / 15 % 4);
+    }
+
+    public static class PawnCapacityDefOf
+    {
+        private static PawnCapacityDef consciousness;
+        public static PawnCapacityDef Consciousness => DefOfHelper.Get(ref consciousness, "Consciousness");
+    }
+
+    public static class CameraJumper
+    {
+        public static void TryJumpAndSelect(GlobalTargetInfo target)
+        {
+            Find.Selector.ClearSelection();
+            if (target.HasThing) Find.Selector.Select(target.Thing);
+        }
+    }
+
+    public class Thought
+    {
+        public string label;
+        public float moodOffset;
+        public float MoodOffset() => moodOffset;
+        public string LabelCap => label.CapitalizeFirst();
+    }
+
+    public class ThoughtHandler
+    {
+        public List<Thought> memories = new List<Thought>();
+        public void GetAllMoodThoughts(List<Thought> outThoughts) { outThoughts.Clear(); outThoughts.AddRange(memories); }
+    }
 
     public class Faction
     {
@@ -165,8 +206,13 @@ namespace RimWorld
         public Faction OfPlayer => AllFactions.FirstOrDefault(f => f.isPlayer);
     }
 
+    public enum QuestState { NotYetAccepted, Ongoing, EndedSuccess, EndedFailed }
+
     public class Quest
     {
+        public QuestState State;
+        public List<GlobalTargetInfo> lookTargets = new List<GlobalTargetInfo>();
+        public IEnumerable<GlobalTargetInfo> QuestLookTargets => lookTargets;
         public QuestScriptDef root;
         public TaggedString description;
     }
@@ -188,17 +234,21 @@ namespace RimWorld
     public class ColonistBar
     {
         public void MarkColonistsDirty() { }
+        public List<Pawn> GetColonistsInOrder() => Find.Maps.SelectMany(m => m.mapPawns.FreeColonists).ToList();
     }
 
     public class BattleLog
     {
-        public readonly List<LogEntry> Battles = new List<LogEntry>();
+        public readonly List<Battle> Battles = new List<Battle>();
     }
+
+    public class Battle { public List<LogEntry> Entries = new List<LogEntry>(); }
 
     public class LogEntry
     {
         public int Tick;
         public List<Thing> ConcernsThings = new List<Thing>();
+        public bool Concerns(Thing t) => ConcernsThings.Contains(t);
     }
 
     public class Ideo { public string name; }
@@ -277,7 +327,7 @@ namespace RimWorld
     }
 
     public class Need { public float CurLevel = 0.5f; public float CurLevelPercentage => CurLevel; }
-    public class Need_Mood : Need { }
+    public class Need_Mood : Need { public ThoughtHandler thoughts = new ThoughtHandler(); }
 
     public class Pawn_NeedsTracker
     {
@@ -395,7 +445,16 @@ namespace RimWorld.Planet
         public Vector2 LongLatOf(int tile) => new Vector2(tile % 360 - 180f, tile / 360 % 180 - 90f);
     }
 
-    public class Caravan { public List<Pawn> pawns = new List<Pawn>(); }
+    public class Caravan
+    {
+        public Faction Faction;
+        public ThingOwner<Pawn> pawns = new ThingOwner<Pawn>();
+    }
+
+    public class ThingOwner<T> where T : Thing
+    {
+        public List<T> InnerListForReading = new List<T>();
+    }
 
     public class WorldObjectsHolder
     {

@@ -143,4 +143,12 @@ namespace UnityEngine
         public static Color color = Color.white;
         public static void DrawTexture(Rect position, Texture image) => Verse.Widgets.Record("[image " + image?.width + "x" + image?.height + "]");
     }
+
+    public static class GUIUtility { public static string systemCopyBuffer = ""; }
+
+    public static class ColorUtility
+    {
+        private static string Hex(float v) => ((int)Math.Round(Math.Max(0f, Math.Min(1f, v)) * 255)).ToString("X2");
+        public static string ToHtmlStringRGB(Color c) => Hex(c.r) + Hex(c.g) + Hex(c.b);
+    }
 }

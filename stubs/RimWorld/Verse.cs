@@ -79,6 +79,8 @@ namespace Verse
     {
         public int x, y, z;
         public IntVec3(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
+        public static IntVec3 Invalid => new IntVec3(-1000, -1000, -1000);
+        public bool IsValid => y >= 0;
         public float DistanceTo(IntVec3 o) => (float)Math.Sqrt((x - o.x) * (x - o.x) + (z - o.z) * (z - o.z));
         public bool InBounds(Map map) => map != null && x >= 0 && z >= 0 && x < map.Size.x && z < map.Size.z;
         public static bool operator ==(IntVec3 a, IntVec3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
@@ -106,7 +108,9 @@ namespace Verse
         public Faction factionInt;
         public string labelOverride;
         public virtual Faction Faction => factionInt;
-        public bool Spawned => Map != null;
+        public bool Destroyed;
+        public ThingDef Stuff;
+        public bool Spawned => Map != null && !Destroyed;
         public virtual Map MapHeld => Map;
         public virtual string Label => labelOverride ?? def?.label ?? def?.defName ?? "thing";
         public virtual string LabelShort => Label;
@@ -116,7 +120,12 @@ namespace Verse
         public override string ToString() => LabelShort;
     }
 
-    public class ThingWithComps : Thing { }
+    public class ThingComp { }
+    public class ThingWithComps : Thing
+    {
+        public List<ThingComp> comps = new List<ThingComp>();
+        public T TryGetComp<T>() where T : ThingComp => comps.OfType<T>().FirstOrDefault();
+    }
     public class Building : ThingWithComps { }
 
     public class Corpse : ThingWithComps
@@ -126,20 +135,70 @@ namespace Verse
         public override string Label => "corpse of " + InnerPawn?.LabelShort;
     }
 
+    public enum RegionType { Set_All }
+    public class RoomRoleDef : Def { }
+
     public class Room
     {
-        public string Role;
+        public RoomRoleDef Role;
         public bool PsychologicallyOutdoors;
+        public Map Map;
+        /// <summary>The room's floor as an axis-aligned area of cells.</summary>
+        public Rect Area;
+        public bool Contains(IntVec3 c) => c.x >= Area.x && c.x < Area.xMax && c.z >= Area.y && c.z < Area.yMax;
+        public int CellCount => (int)(Area.width * Area.height);
+        /// <summary>The ring of cells just outside the floor, where the walls stand.</summary>
+        public IEnumerable<IntVec3> BorderCells
+        {
+            get
+            {
+                for (int x = (int)Area.x - 1; x <= (int)Area.xMax; x++)
+                    for (int z = (int)Area.y - 1; z <= (int)Area.yMax; z++)
+                        if (!Contains(new IntVec3(x, 0, z))) yield return new IntVec3(x, 0, z);
+            }
+        }
+    }
+
+    public static class GenUI
+    {
+        public static Rect ContractedBy(this Rect r, float m) => new Rect(r.x + m, r.y + m, r.width - 2 * m, r.height - 2 * m);
+    }
+
+    public static class ModsConfig
+    {
+        public static bool IdeologyActive;
+    }
+
+    public static class GenCollection
+    {
+        private static readonly Random rand = new Random();
+        public static T RandomElementWithFallback<T>(this IList<T> list, T fallback = default) =>
+            list == null || list.Count == 0 ? fallback : list[rand.Next(list.Count)];
+    }
+
+    public static class GenSight
+    {
+        /// <summary>True when no impassable building stands on a cell between the two ends.</summary>
+        public static bool LineOfSight(IntVec3 a, IntVec3 b, Map map)
+        {
+            int steps = Math.Max(Math.Abs(b.x - a.x), Math.Abs(b.z - a.z));
+            for (int i = 1; i < steps; i++)
+            {
+                var c = new IntVec3((int)Math.Round(a.x + (b.x - a.x) * (double)i / steps), 0, (int)Math.Round(a.z + (b.z - a.z) * (double)i / steps));
+                if (c.GetEdifice(map)?.def?.passability == Traversability.Impassable) return false;
+            }
+            return true;
+        }
     }
 
     public static class GridsUtility
     {
-        public static Building GetEdifice(this IntVec3 c, Map map) => map?.edifices.FirstOrDefault(b => b.Position == c);
+        public static Building GetEdifice(this IntVec3 c, Map map) => map?.edifices.FirstOrDefault(b => b.Position.x == c.x && b.Position.z == c.z && !b.Destroyed);
     }
 
     public static class RegionAndRoomQuery
     {
-        public static Room GetRoom(this Thing thing) => thing?.MapHeld?.RoomAt(thing.Position);
+        public static Room GetRoom(this Thing thing, RegionType types = RegionType.Set_All) => thing?.MapHeld?.RoomAt(thing.Position);
         public static Room GetRoom(this IntVec3 c, Map map) => map?.RoomAt(c);
     }
 
@@ -153,16 +212,43 @@ namespace Verse
         public MapPawns mapPawns;
         public readonly List<Building> edifices = new List<Building>();
         /// <summary>Rooms as axis-aligned areas; a cell outside every room is outdoors.</summary>
-        public readonly List<KeyValuePair<Rect, Room>> rooms = new List<KeyValuePair<Rect, Room>>();
-        public Map() { mapPawns = new MapPawns(this); }
+        public readonly List<Room> rooms = new List<Room>();
+        public MapTemperature mapTemperature = new MapTemperature();
+        public TerrainGrid terrainGrid = new TerrainGrid();
+        public ListerBuildings listerBuildings;
+        public ThingGrid thingGrid;
+        public Map() { mapPawns = new MapPawns(this); listerBuildings = new ListerBuildings(this); thingGrid = new ThingGrid(this); }
         public bool IsPlayerHome = true;
 
         public Room RoomAt(IntVec3 c)
         {
             foreach (var r in rooms)
-                if (c.x >= r.Key.x && c.x < r.Key.xMax && c.z >= r.Key.y && c.z < r.Key.yMax) return r.Value;
-            return new Room { Role = "outdoors", PsychologicallyOutdoors = true };
+                if (r.Contains(c)) { r.Map = this; return r; }
+            return new Room { PsychologicallyOutdoors = true, Map = this };
         }
+    }
+
+    public class MapTemperature { public float OutdoorTemp = 15f; }
+    public class TerrainDef : Def { }
+    public class TerrainGrid
+    {
+        public TerrainDef defaultTerrain;
+        public TerrainDef TerrainAt(IntVec3 c) => defaultTerrain;
+    }
+
+    public class ListerBuildings
+    {
+        private readonly Map map;
+        public ListerBuildings(Map map) { this.map = map; }
+        public List<Building> allBuildingsColonist => map.edifices.Where(b => !b.Destroyed && b.Faction != null && b.Faction == Faction.OfPlayer).ToList();
+    }
+
+    public class ThingGrid
+    {
+        private readonly Map map;
+        public ThingGrid(Map map) { this.map = map; }
+        public List<Thing> ThingsListAt(IntVec3 c) =>
+            map.edifices.Cast<Thing>().Concat(map.mapPawns.pawns).Where(t => t.Spawned && t.Position.x == c.x && t.Position.z == c.z).ToList();
     }
 
     public class WeatherManager
@@ -182,6 +268,8 @@ namespace Verse
         public List<Pawn> AllPawns => pawns.ToList();
         public List<Pawn> FreeColonists => pawns.Where(p => p.IsColonist && !p.Dead && !p.IsSlave).ToList();
         public List<Pawn> FreeColonistsSpawned => FreeColonists.Where(p => p.Spawned).ToList();
+        public List<Pawn> SlavesOfColonySpawned => pawns.Where(p => p.Spawned && p.IsSlave && p.Faction == Faction.OfPlayer).ToList();
+        public List<Pawn> PrisonersOfColonySpawned => pawns.Where(p => p.Spawned && p.IsPrisoner).ToList();
         public IEnumerable<Pawn> PawnsInFaction(Faction f) => pawns.Where(p => p.Faction == f).ToList();
     }
 
