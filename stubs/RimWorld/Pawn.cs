@@ -195,6 +195,10 @@ namespace Verse.AI
         {
             if (pawn == null || pawn.Dead || pawn.InMentalState) return false;
             pawn.MentalState = new MentalState { def = def?.mentalState };
+            // The game's own break letter, which the mod may replace.
+            var cat = def?.mentalState?.category;
+            Find.LetterStack?.ReceiveLetter(def?.LabelCap + ": " + pawn.LabelShort, pawn.LabelShort + " is having a mental break: " + def?.label + ".",
+                cat == MentalStateCategory.Aggro || cat == MentalStateCategory.Malicious ? LetterDefOf.ThreatBig : LetterDefOf.NegativeEvent, new LookTargets(pawn));
             return true;
         }
     }

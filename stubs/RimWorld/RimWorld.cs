@@ -353,7 +353,8 @@ namespace RimWorld
 
     public static class LetterDefOf
     {
-        private static LetterDef death, neutral, negative;
+        private static LetterDef death, neutral, negative, threatBig;
+        public static LetterDef ThreatBig => DefOfHelper.Get(ref threatBig, "ThreatBig");
         public static LetterDef Death => DefOfHelper.Get(ref death, "Death");
         public static LetterDef NeutralEvent => DefOfHelper.Get(ref neutral, "NeutralEvent");
         public static LetterDef NegativeEvent => DefOfHelper.Get(ref negative, "NegativeEvent");
