@@ -4,7 +4,7 @@
  *   tick N | kill <pawn> [violent] | break <pawn> <Berserk|Tantrum|SadWander> | join <pawn>
  *   letters | open N | windows | click <label> | type <old> => <new> | settings | history
  *   debug <action label> | save <file> | load <file> | quit
- * Usage: mono Example.exe <llm-port>   (start stubs/LlmServer on that port first)
+ * Open windows are drawn after the window commands. Usage: mono Example.exe <llm-port>   (start stubs/LlmServer on that port first)
  */
 using System;
 using System.IO;
@@ -36,9 +36,10 @@ public static class Program
         string line;
         while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
         {
-            try { Run(line.Trim().Split(new[] { ' ' }, 2)); }
+            var cmd = line.Trim().Split(new[] { ' ' }, 2);
+            try { Run(cmd); }
             catch (Exception e) { Console.WriteLine("error: " + e.Message); }
-            Settle();
+            Settle(new[] { "open", "click", "type", "windows", "settings", "history", "debug" }.Contains(cmd[0]));
         }
     }
 
@@ -133,7 +134,7 @@ public static class Program
     }
 
     /// <summary>Waits for the mod's background requests and runs their main-thread callbacks, then prints what happened.</summary>
-    static void Settle()
+    static void Settle(bool showWindows = true)
     {
         for (int idle = 0; idle < 8; )
         {
@@ -145,8 +146,8 @@ public static class Program
         foreach (var m in Messages.Shown) Console.WriteLine("message: " + m);
         Messages.Shown.Clear();
         Widgets.Transcript.Clear();
-        Find.WindowStack.Draw();
-        foreach (var w in Widgets.Transcript) Console.WriteLine("  " + w);
+        if (showWindows) Find.WindowStack.Draw();
+        foreach (var w in Widgets.Transcript) Console.WriteLine("  " + (w.Length > 300 ? w.Substring(0, 300) + "..." : w));
         Widgets.Transcript.Clear();
     }
 

@@ -60,7 +60,6 @@ namespace Verse
         /// <summary>Loads the mod as the game does at startup; returns its assemblies.</summary>
         public static List<Assembly> LoadMod(string rootDir)
         {
-            var pack = LoadData(rootDir);
             var assemblies = new List<Assembly>();
             string asmDir = Path.Combine(rootDir, "Assemblies");
             foreach (var file in Directory.GetFiles(asmDir, "*.dll"))
@@ -68,6 +67,7 @@ namespace Verse
                 var name = AssemblyName.GetAssemblyName(file).Name;
                 assemblies.Add(AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name) ?? Assembly.LoadFrom(file));
             }
+            var pack = LoadData(rootDir);   // after the assemblies, so def classes resolve
             var types = assemblies.SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null).ToArray(); } }).ToList();
             foreach (var t in types.Where(t => typeof(Mod).IsAssignableFrom(t) && !t.IsAbstract))
                 ModHandles.Add((Mod)Activator.CreateInstance(t, pack));

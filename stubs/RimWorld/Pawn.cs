@@ -120,6 +120,7 @@ namespace Verse
         public List<string> questTags;
         public Ideo Ideo;
         public MentalState MentalState;
+        public Corpse Corpse;
 
         public Pawn() { relations = new Pawn_RelationsTracker(this); mindState = new Pawn_MindState(this); }
 
@@ -132,6 +133,7 @@ namespace Verse
         public bool IsColonist => Faction != null && Faction == Faction.OfPlayer && raceProps.Humanlike;
         public bool IsFreeColonist => IsColonist && !IsSlave;
         public override string LabelShort => Name?.ToStringShort ?? base.LabelShort;
+        public override Map MapHeld => Map ?? Corpse?.Map;
 
         /// <summary>Marks the pawn dead and posts the game's death letter for colonists, then leaves a corpse on the map.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -144,7 +146,7 @@ namespace Verse
             {
                 map.mapPawns.pawns.Remove(this);
                 Map = null;
-                var corpse = new Corpse { InnerPawn = this, Position = Position, Map = map };
+                var corpse = Corpse = new Corpse { InnerPawn = this, Position = Position, Map = map };
                 if (Faction == Faction.OfPlayer)
                 {
                     Find.LetterStack?.ReceiveLetter("Death: " + LabelShort, LabelShort + " has died.",
