@@ -24,15 +24,7 @@ public static class Program
 
     public static void Main(string[] args)
     {
-        Mod.ConfigFolder = Path.Combine(root, "example", "config");
-        mod = LoadedModManager.LoadMod(root);
-        // The mod's settings point at the language-model stand-in on this machine.
-        SetSetting("apiBaseUrl", "http://127.0.0.1:" + (args.Length > 0 ? args[0] : "5005") + "/v1");
-        NewGame();
-        Current.Game.components.ForEach(c => c.StartedNewGame());
-        LongEventHandler.RunQueued();
-        Current.Game.components.ForEach(c => c.FinalizeInit());
-        Settle();
+        Start(args.Length > 0 ? args[0] : "5005");
         string line;
         while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
         {
@@ -41,6 +33,20 @@ public static class Program
             catch (Exception e) { Console.WriteLine("error: " + e.Message); }
             Settle(new[] { "open", "click", "type", "windows", "settings", "history", "debug" }.Contains(cmd[0]));
         }
+    }
+
+    /// <summary>Loads the mod once, then starts a new colony as the game does.</summary>
+    public static void Start(string llmPort)
+    {
+        Mod.ConfigFolder = Path.Combine(root, "example", "config");
+        mod = mod ?? LoadedModManager.LoadMod(root);
+        // The mod's settings point at the language-model stand-in on this machine.
+        SetSetting("apiBaseUrl", "http://127.0.0.1:" + llmPort + "/v1");
+        NewGame();
+        Current.Game.components.ForEach(c => c.StartedNewGame());
+        LongEventHandler.RunQueued();
+        Current.Game.components.ForEach(c => c.FinalizeInit());
+        Settle();
     }
 
     static void SetSetting(string field, object value)
@@ -84,9 +90,9 @@ public static class Program
         game.FillComponents(mod);
     }
 
-    static Pawn Find_(string name) => Current.Game.Maps.SelectMany(m => m.mapPawns.pawns).First(p => p.LabelShort.Equals(name, StringComparison.OrdinalIgnoreCase));
+    public static Pawn Find_(string name) => Current.Game.Maps.SelectMany(m => m.mapPawns.pawns).First(p => p.LabelShort.Equals(name, StringComparison.OrdinalIgnoreCase));
 
-    static void Run(string[] cmd)
+    public static void Run(string[] cmd)
     {
         string arg = cmd.Length > 1 ? cmd[1] : "";
         switch (cmd[0])
@@ -134,7 +140,7 @@ public static class Program
     }
 
     /// <summary>Waits for the mod's background requests and runs their main-thread callbacks, then prints what happened.</summary>
-    static void Settle(bool showWindows = true)
+    public static void Settle(bool showWindows = true)
     {
         for (int idle = 0; idle < 8; )
         {
