@@ -425,7 +425,12 @@ namespace RimWorld
         private static HistoryTab curTab = HistoryTab.Graph;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void DoWindowContents(Rect rect) => Widgets.Label(rect, "History: " + curTab);
+        public override void DoWindowContents(Rect rect)
+        {
+            foreach (HistoryTab tab in Enum.GetValues(typeof(HistoryTab)))
+                if (Widgets.ButtonText(rect, tab.ToString())) curTab = tab;
+            Widgets.Label(rect, "History: " + curTab);
+        }
     }
 }
 
