@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -15,31 +16,43 @@ namespace FictionPrimer.Tests
     {
         public static readonly string Port = StartServer();
 
-        static string StartServer()
+        /// <summary>Starts a stand-in server; with a key it refuses requests that do not carry it.</summary>
+        public static string StartServer(string key = null)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             string port = ((IPEndPoint)probe.LocalEndpoint).Port.ToString();
             probe.Stop();
-            new Thread(() => LlmServer.Program.Main(new[] { port })) { IsBackground = true }.Start();
+            new Thread(() => LlmServer.Program.Main(key == null ? new[] { port } : new[] { port, key })) { IsBackground = true }.Start();
             Thread.Sleep(300);
             return port;
         }
 
-        /// <summary>A fresh colony with the primer already written, through the host's own start.</summary>
-        public static void NewColony()
+        /// <summary>A fresh colony with default settings and the primer already written, through the host's own start.</summary>
+        public static void NewColony(Action<FictionPrimerSettings> configure = null, string port = null)
         {
             GC.KeepAlive(typeof(FictionPrimerMod));   // the mod's assembly is loaded before the host loads the mod folder
-            Program.Start(Port);
+            FictionPrimerMod.Settings = new FictionPrimerSettings();
+            configure?.Invoke(FictionPrimerMod.Settings);
+            Program.Start(port ?? Port);
         }
 
-        public static void Do(params string[] commands)
+        /// <summary>Runs host commands, each followed by a settled frame; returns what the host printed.</summary>
+        public static string Do(params string[] commands)
         {
-            foreach (var c in commands)
+            var console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
             {
-                Program.Run(c.Split(new[] { ' ' }, 2));
-                Program.Settle(false);
+                foreach (var c in commands)
+                {
+                    Program.Run(c.Split(new[] { ' ' }, 2));
+                    Program.Settle();
+                }
             }
+            finally { Console.SetOut(console); }
+            return output.ToString();
         }
 
         public static T Letter<T>() where T : Letter => Find.LetterStack.LettersListForReading.OfType<T>().LastOrDefault();

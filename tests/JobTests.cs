@@ -1,9 +1,11 @@
 using System.Linq;
+using System.Threading;
 using Verse;
 using Xunit;
 
 namespace FictionPrimer.Tests
 {
+    /// <summary>One test per job, each through the example host's commands.</summary>
     public class JobTests
     {
         [Fact]
@@ -13,6 +15,89 @@ namespace FictionPrimer.Tests
             var letter = Host.Letter<ChoiceLetter_PrimerArchive>();
             Assert.NotNull(letter);
             Assert.Contains("<color=#85D1ED>Mo</color>", letter.Text.ToString());
+        }
+
+        [Fact]
+        public void ColonistDeathReplacesTheGameLetterWithProseAndEpitaph()
+        {
+            Host.NewColony();
+            Host.Do("kill Jun violent", "tick 200");
+            var letter = Host.Letter<ChoiceLetter_DeathMoment>();
+            Assert.True(letter.generated);
+            Assert.Equal("sudden", letter.deathClass);
+            Assert.Contains("Jun", letter.prose);
+            Assert.False(string.IsNullOrEmpty(letter.epitaph));
+            Assert.DoesNotContain(Find.LetterStack.LettersListForReading, l => l.def.defName == "Death");
+        }
+
+        [Fact]
+        public void MemorialWallOnHistoryStatisticsListsTheDead()
+        {
+            Host.NewColony();
+            Host.Do("click Continue", "kill Jun violent", "tick 200");
+            string shown = Host.Do("history", "click Statistics", "click Memorial Wall", "windows");
+            Assert.Contains("== Dialog_MemorialWall ==", shown);
+            Assert.Contains("Jun 'Jun' Park", shown);
+        }
+
+        [Fact]
+        public void MentalBreakGetsItsOwnLetter()
+        {
+            Host.NewColony();
+            Host.Do("break Ada Berserk");
+            var letter = Host.Letter<ChoiceLetter_MentalBreak>();
+            Assert.Equal("FictionPrimer_MentalBreak_Threat", letter.def.defName);
+            Assert.True(letter.isViolent);
+            Assert.Contains("Ada", letter.prose);
+        }
+
+        [Fact]
+        public void JoiningStrangerGetsFirstImpressionLetter()
+        {
+            Host.NewColony();
+            Host.Do("tick 700", "join Kira", "tick 200");
+            var letter = Host.Letter<ChoiceLetter_FirstImpression>();
+            Assert.Equal("stranger", letter.arrivalClass);
+            Assert.Contains("Kira", letter.prose);
+        }
+
+        [Fact]
+        public void SettingsConnectionTestReportsTheReply()
+        {
+            Host.NewColony();
+            Assert.Contains("OK - reply:", TestConnection());
+        }
+
+        internal static string TestConnection()
+        {
+            string shown = Host.Do("settings", "click Test connection");
+            for (int i = 0; i < 50 && !shown.Contains("OK - reply") && !shown.Contains("FAIL:"); i++)
+            {
+                Thread.Sleep(100);
+                shown = Host.Do("windows");
+            }
+            return shown;
+        }
+
+        [Fact]
+        public void DebugActionDumpsThePromptWithTheColonists()
+        {
+            Host.NewColony();
+            string shown = Host.Do("debug Dump prompt to log");
+            Assert.Contains("[Fiction Primer] Prompt:", shown);
+            Assert.Contains("Medicine 12", shown);
+        }
+
+        [Fact]
+        public void LettersSurviveSaveAndLoad()
+        {
+            Host.NewColony();
+            Host.Do("kill Jun violent", "tick 200");
+            string prose = Host.Letter<ChoiceLetter_DeathMoment>().prose;
+            string file = System.IO.Path.GetTempFileName();
+            Host.Do("save " + file, "load " + file);
+            Assert.Equal(prose, Host.Letter<ChoiceLetter_DeathMoment>().prose);
+            Assert.NotNull(Host.Letter<ChoiceLetter_PrimerArchive>());
         }
     }
 }

@@ -69,6 +69,15 @@ namespace Verse
             try { obj.ExposeData(); } finally { cur = parent; }
         }
 
+        internal static void ExposeInPlace(string label, IExposable obj)
+        {
+            if (mode == LoadSaveMode.Saving) { WriteDeep(label, obj); return; }
+            var el = Child(label);
+            if (el == null) return;
+            var parent = cur; cur = el;
+            try { obj.ExposeData(); } finally { cur = parent; }
+        }
+
         internal static T ReadDeep<T>(XmlElement el)
         {
             if (el == null || el.GetAttribute("IsNull") == "True") return default;

@@ -323,13 +323,8 @@ namespace Verse
             Scribe_Values.Look(ref tickManager.TicksGame, "ticksGame");
             Scribe_Collections.Look(ref letterStack.letters, "letters", LookMode.Deep);
             Scribe_Collections.Look(ref archive.archivables, "archive", LookMode.Deep);
-            foreach (var c in components)
-            {
-                var comp = c;
-                Scribe_Deep.Look(ref comp, c.GetType().Name);
-                if (Scribe.mode == LoadSaveMode.LoadingVars && comp != null && comp != c)
-                    components[components.IndexOf(c)] = comp;
-            }
+            // Components are made with the game and load into the same instances, as in the game.
+            foreach (var c in components) Scribe.ExposeInPlace(c.GetType().Name, c);
             if (Scribe.mode == LoadSaveMode.LoadingVars)
             {
                 if (letterStack.letters == null) letterStack.letters = new List<Letter>();
