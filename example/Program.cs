@@ -1,7 +1,7 @@
 /*
  * Example host: plays the game's part for the mod, through the game/Unity stand-in in
  * stubs/RimWorld. It loads the mod folder, starts a small colony and reads one command per line:
- *   tick N | kill <pawn> [violent] | break <pawn> <Berserk|Tantrum|SadWander> | join <pawn>
+ *   tick N | kill <pawn> [violent] | break <pawn> <Berserk|Tantrum|SadWander|HideInRoom> | join <pawn>
  *   letters | open N | windows | click <label> | type <old> => <new> | settings | history
  *   debug <action label> | save <file> | load <file> | quit
  * Open windows are drawn after the window commands. Usage: mono Example.exe <llm-port>   (start stubs/LlmServer on that port first)
@@ -109,7 +109,7 @@ public static class Program
             case "break":
                 var b = arg.Split(' ');
                 var cat = b[1] == "Berserk" ? MentalStateCategory.Aggro : b[1] == "Tantrum" ? MentalStateCategory.Malicious : MentalStateCategory.Sad;
-                var def = new MentalBreakDef { defName = b[1], label = b[1].ToLower(), intensity = cat == MentalStateCategory.Sad ? MentalBreakIntensity.Minor : MentalBreakIntensity.Extreme,
+                var def = new MentalBreakDef { defName = b[1], label = b[1].ToLower(), intensity = b[1] == "SadWander" ? MentalBreakIntensity.Minor : cat == MentalStateCategory.Sad ? MentalBreakIntensity.Major : MentalBreakIntensity.Extreme,
                     mentalState = new MentalStateDef { defName = b[1], category = cat } };
                 def.Worker.TryStart(Find_(b[0]), "mood", true);
                 break;

@@ -1,0 +1,69 @@
+using System.Linq;
+using Verse;
+using Xunit;
+
+namespace FictionPrimer.Tests
+{
+    /// <summary>The rules, branches and error paths the jobs rest on.</summary>
+    public class RuleTests
+    {
+        [Fact]
+        public void DeathWithoutDamageIsLingeringAndIneligibleDeathsKeepTheGameLetter()
+        {
+            Host.NewColony(s => s.deathMomentMinDays = 10);
+            Host.Do("kill Mo", "tick 200");
+            Assert.Equal("lingering", Host.Letter<ChoiceLetter_DeathMoment>().deathClass);
+
+            // A colonist who joined after the start must have served the minimum days; an animal must be bonded.
+            Host.Do("tick 700", "join Kira", "tick 200", "kill Kira violent", "kill Spot violent", "tick 200");
+            Assert.Single(Find.LetterStack.LettersListForReading.OfType<ChoiceLetter_DeathMoment>());
+            Assert.Equal(2, Find.LetterStack.LettersListForReading.Count(l => l.def.defName == "Death"));
+        }
+
+        [Fact]
+        public void MinorBreaksAreSkippedAndNonViolentOnesUseTheNegativeLetter()
+        {
+            Host.NewColony();
+            Host.Do("break Ada SadWander");
+            Assert.Null(Host.Letter<ChoiceLetter_MentalBreak>());
+            Host.Do("break Mo HideInRoom");
+            var letter = Host.Letter<ChoiceLetter_MentalBreak>();
+            Assert.Equal("FictionPrimer_MentalBreak_Negative", letter.def.defName);
+            Assert.False(letter.isViolent);
+        }
+
+        [Fact]
+        public void ArrivalsAreClassifiedAndEarlyJoinsIgnored()
+        {
+            Host.NewColony();
+            Host.Do("join Kira", "tick 200");
+            Assert.Null(Host.Letter<ChoiceLetter_FirstImpression>());
+
+            Host.Do("tick 700", "join Bo", "tick 200");
+            Assert.Equal("earned", Host.Letter<ChoiceLetter_FirstImpression>().arrivalClass);
+        }
+
+        [Fact]
+        public void ModelFailuresReachThePlayerAsPlainReasons()
+        {
+            Host.NewColony(s => s.apiKey = "wrong", Host.StartServer("secret"));
+            Assert.Contains("Authentication failed (HTTP 401)", Host.Do("windows"));
+
+            Host.NewColony(port: "1");
+            Assert.Contains("Endpoint unreachable", Host.Do("windows"));
+            Assert.Contains("FAIL:", JobTests.TestConnection());
+
+            Host.NewColony(s => s.maxTokens = 20);
+            Assert.Contains("Generation hit the token limit", Host.Do("windows"));
+        }
+
+        [Fact]
+        public void ErrorCategoriesMatchInOrder()
+        {
+            Assert.StartsWith("Provider error", PrimerGameComponent.CategorizeError("HTTP 504 Gateway Timeout"));
+            Assert.StartsWith("The model returned an empty response", PrimerGameComponent.CategorizeError("HTTP 401: empty content"));
+            Assert.StartsWith("Request timed out", PrimerGameComponent.CategorizeError("Request timed out after 30 s"));
+            Assert.Equal("Generation failed (unknown error).", PrimerGameComponent.CategorizeError(null));
+        }
+    }
+}
