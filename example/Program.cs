@@ -2,7 +2,7 @@
  * Example host: plays the game's part for the mod, through the game/Unity stand-in in
  * stubs/RimWorld. It loads the mod folder, starts a small colony and reads one command per line:
  *   tick N | kill <pawn> [violent] | break <pawn> <Berserk|Tantrum|SadWander|HideInRoom> | join <pawn>
- *   letters | open N | windows | click <label> | type <old> => <new> | settings | history
+ *   select <pawn> | letters | open N | windows | close | click <label> | type <old> => <new> | settings | history
  *   debug <action label> | save <file> | load <file> | quit
  * Open windows are drawn after the window commands. Usage: mono Example.exe <llm-port>   (start stubs/LlmServer on that port first)
  */
@@ -31,7 +31,7 @@ public static class Program
             var cmd = line.Trim().Split(new[] { ' ' }, 2);
             try { Run(cmd); }
             catch (Exception e) { Console.WriteLine("error: " + e.Message); }
-            Settle(new[] { "open", "click", "type", "windows", "settings", "history", "debug" }.Contains(cmd[0]));
+            Settle(new[] { "open", "click", "type", "windows", "close", "settings", "history", "debug" }.Contains(cmd[0]));
         }
     }
 
@@ -72,6 +72,7 @@ public static class Program
     {
         foreach (var n in new[] { "Death", "NeutralEvent", "NegativeEvent", "ThreatBig" }) DefDatabase<LetterDef>.Add(new LetterDef { defName = n });
         var game = Current.Game = new Game();
+        Find.WindowStack = new WindowStack();
         Current.ProgramState = ProgramState.Playing;
         var player = new Faction { Name = "New Arrivals", isPlayer = true, def = new FactionDef { techLevel = TechLevel.Industrial } };
         var pirates = new Faction { Name = "Red Knives", def = new FactionDef() };
@@ -114,6 +115,7 @@ public static class Program
                 def.Worker.TryStart(Find_(b[0]), "mood", true);
                 break;
             case "join": Find_(arg).SetFaction(Faction.OfPlayer); break;
+            case "select": Find.Selector.ClearSelection(); Find.Selector.Select(Find_(arg)); break;
             case "letters":
                 var ls = Find.LetterStack.LettersListForReading;
                 for (int i = 0; i < ls.Count; i++) Console.WriteLine($"[{i}] {ls[i].GetType().Name} {ls[i].def?.defName}: {ls[i].Label}");
@@ -122,6 +124,7 @@ public static class Program
             case "click": Widgets.Click(arg); Find.WindowStack.Draw(); break;
             case "type": var t = arg.Split(new[] { " => " }, StringSplitOptions.None); Widgets.Type(t[0], t[1]); Find.WindowStack.Draw(); break;
             case "windows": break;
+            case "close": Find.WindowStack.Windows.Last().Close(); break;
             case "settings": Find.WindowStack.Add(new SettingsWindow(LoadedModManager.ModHandles[0])); break;
             case "history": Find.WindowStack.Add(new MainTabWindow_History()); break;
             case "debug":

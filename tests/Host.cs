@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Threading;
 using Verse;
@@ -32,7 +33,10 @@ namespace FictionPrimer.Tests
         public static void NewColony(Action<FictionPrimerSettings> configure = null, string port = null)
         {
             GC.KeepAlive(typeof(FictionPrimerMod));   // the mod's assembly is loaded before the host loads the mod folder
-            FictionPrimerMod.Settings = new FictionPrimerSettings();
+            if (FictionPrimerMod.Settings == null) Program.Start(Port);   // loads the mod folder once
+            var defaults = new FictionPrimerSettings();
+            foreach (var f in typeof(FictionPrimerSettings).GetFields(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                f.SetValue(FictionPrimerMod.Settings, f.GetValue(defaults));
             configure?.Invoke(FictionPrimerMod.Settings);
             Program.Start(port ?? Port);
         }

@@ -70,13 +70,30 @@ namespace FictionPrimer.Tests
 
         internal static string TestConnection()
         {
-            string shown = Host.Do("settings", "click Test connection");
+            Host.Do("settings");
+            string shown = Host.Do("click Test connection");
             for (int i = 0; i < 50 && !shown.Contains("OK - reply") && !shown.Contains("FAIL:"); i++)
             {
                 Thread.Sleep(100);
                 shown = Host.Do("windows");
             }
             return shown;
+        }
+
+        [Fact]
+        public void SettingsWindowSavesWhatIsChangedOnClose()
+        {
+            Host.NewColony();
+            string file = System.IO.Path.Combine(Mod.ConfigFolder, "Mod_fictionprimer.fictionprimer_FictionPrimerSettings.xml");
+            try
+            {
+                Host.Do("settings", "type slider 0 [0..200] => 7", "click Gameplay", "click [ ] Pause all generation  (master kill switch)", "close");
+                var reloaded = new FictionPrimerSettings();
+                Scribe.LoadFrom(file, reloaded);
+                Assert.True(reloaded.pauseAllGeneration);
+                Assert.Equal(7, reloaded.dailyCallCap);
+            }
+            finally { System.IO.File.Delete(file); }
         }
 
         [Fact]

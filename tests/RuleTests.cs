@@ -58,6 +58,34 @@ namespace FictionPrimer.Tests
         }
 
         [Fact]
+        public void PauseDailyCapAndBurstLimitTheCalls()
+        {
+            Host.NewColony(s => s.pauseAllGeneration = true);
+            Assert.Null(Host.Letter<ChoiceLetter_PrimerArchive>());
+
+            // The primer spends the only call of the day, so the death keeps the game's letter.
+            Host.NewColony(s => s.dailyCallCap = 1);
+            Host.Do("kill Jun violent", "tick 200");
+            Assert.Null(Host.Letter<ChoiceLetter_DeathMoment>());
+
+            // The second death within the burst window keeps the mod's letter, without prose.
+            Host.NewColony(s => s.deathBurstThreshold = 2);
+            Host.Do("kill Jun violent", "kill Ada violent", "tick 200");
+            var letters = Find.LetterStack.LettersListForReading.OfType<ChoiceLetter_DeathMoment>().ToList();
+            Assert.Equal(new[] { true, false }, letters.Select(l => l.generated));
+        }
+
+        [Fact]
+        public void FailedDeathProseKeepsTheGameTextUnderTheReason()
+        {
+            Host.NewColony(port: "1");
+            Host.Do("kill Jun violent", "tick 200");
+            string text = Host.Letter<ChoiceLetter_DeathMoment>().Text.ToString();
+            Assert.Contains("Endpoint unreachable", text);
+            Assert.EndsWith("Jun has died.", text);
+        }
+
+        [Fact]
         public void ErrorCategoriesMatchInOrder()
         {
             Assert.StartsWith("Provider error", PrimerGameComponent.CategorizeError("HTTP 504 Gateway Timeout"));

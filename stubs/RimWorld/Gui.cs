@@ -102,7 +102,15 @@ namespace Verse
         public Rect Label(string label, float maxHeight = -1f, string tooltip = null) { Widgets.Record(label); return GetRect(Text.CalcHeight(label, rect.width)); }
         public bool ButtonText(string label, string highlightTag = null, float widthPct = 1f) { GetRect(30f); return Widgets.Pressed(label); }
         public string TextEntry(string text, int lineCount = 1) { GetRect(Text.LineHeight * lineCount); return Widgets.Typed(text); }
-        public float Slider(float val, float min, float max) { GetRect(22f); Widgets.Record("slider " + val + " [" + min + ".." + max + "]"); return val; }
+        /// <summary>The host sets a slider by typing a number over its transcript line.</summary>
+        public float Slider(float val, float min, float max)
+        {
+            GetRect(22f);
+            string line = "slider " + val + " [" + min + ".." + max + "]";
+            Widgets.Record(line);
+            return float.TryParse(Widgets.Typed(line), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v)
+                ? Mathf.Clamp(v, min, max) : val;
+        }
 
         public void CheckboxLabeled(string label, ref bool checkOn, string tooltip = null, float height = 0f, float labelPct = 1f)
         {
