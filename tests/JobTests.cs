@@ -38,6 +38,9 @@ namespace FictionPrimer.Tests
             string shown = Host.Do("history", "click Statistics", "click Memorial Wall", "windows");
             Assert.Contains("== Dialog_MemorialWall ==", shown);
             Assert.Contains("Jun 'Jun' Park", shown);
+            Assert.Contains("Beside them were <color=#85D1ED>Mo</color>", Host.Do("click area 1"));   // the witness, in the expanded prose
+            Assert.Contains("(1 entries)", Host.Do("click Delete", "click Confirm"));
+            Assert.Null(Host.Letter<ChoiceLetter_DeathMoment>());
         }
 
         [Fact]

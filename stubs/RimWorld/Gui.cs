@@ -54,7 +54,9 @@ namespace Verse
 
         public static void Label(Rect rect, string label) => Record(label);
         public static bool ButtonText(Rect rect, string label, bool drawBackground = true, bool doMouseoverSound = true, bool active = true) => Pressed(label);
-        public static bool ButtonInvisible(Rect butRect, bool doMouseoverSound = true) => false;
+        /// <summary>Numbered in drawing order within a window, so the host can click "area N".</summary>
+        public static bool ButtonInvisible(Rect butRect, bool doMouseoverSound = true) => Pressed("area " + invisibleButtons++);
+        internal static int invisibleButtons;
         public static string TextArea(Rect rect, string text, bool readOnly = false) => Typed(text);
         public static void BeginScrollView(Rect outRect, ref Vector2 scrollPosition, Rect viewRect, bool showScrollbars = true) { }
         public static void EndScrollView() { }

@@ -580,6 +580,7 @@ namespace Verse
             {
                 if (!Windows.Contains(w)) continue;
                 Widgets.Record("== " + w.GetType().Name + " ==");
+                Widgets.invisibleButtons = 0;
                 w.DoWindowContents(new Rect(0f, 0f, w.windowRect.width - 36f, w.windowRect.height - 36f));
             }
         }
