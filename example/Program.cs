@@ -1,7 +1,7 @@
 /*
  * Example host: plays the game's part for the mod, through the game/Unity stand-in in
  * stubs/RimWorld. It loads the mod folder, starts a small colony and reads one command per line:
- *   tick N | kill <pawn> [violent] | break <pawn> <Berserk|Tantrum|SadWander|HideInRoom> | join <pawn>
+ *   tick N | kill <pawn> [violent] | break <pawn> <Berserk|Tantrum|SadWander|HideInRoom> | join <pawn> [rescued]
  *   select <pawn> | letters | open N | windows | close | click <label> | type <old> => <new> | settings | history
  *   debug <action label> | save <file> | load <file> | quit
  * Open windows are drawn after the window commands. Usage: mono Example.exe <llm-port>   (start stubs/LlmServer on that port first)
@@ -87,6 +87,7 @@ public static class Program
         spot.raceProps.Humanlike = false;
         map.mapPawns.pawns.Add(spot);
         var kira = P("Kira", "Kira", "Vale", map, null, 40, ("Melee", 7));
+        P("Tam", "Tam", "Oduya", map, null, 41, ("Plants", 8));
         var bo = P("Bo", "Bo", "Lind", map, pirates, 42); bo.guest.HostFaction = player; bo.guest.IsPrisoner = true;
         game.FillComponents(mod);
     }
@@ -114,7 +115,11 @@ public static class Program
                     mentalState = new MentalStateDef { defName = b[1], category = cat } };
                 def.Worker.TryStart(Find_(b[0]), "mood", true);
                 break;
-            case "join": Find_(arg).SetFaction(Faction.OfPlayer); break;
+            case "join":
+                var j = arg.Split(' ');
+                if (j.Length > 1 && j[1] == "rescued") Find_(j[0]).health.Downed = true;
+                Find_(j[0]).SetFaction(Faction.OfPlayer);
+                break;
             case "select": Find.Selector.ClearSelection(); Find.Selector.Select(Find_(arg)); break;
             case "letters":
                 var ls = Find.LetterStack.LettersListForReading;

@@ -55,12 +55,13 @@ namespace FictionPrimer.Tests
         }
 
         [Fact]
-        public void JoiningStrangerGetsFirstImpressionLetter()
+        public void StrangersJoiningTogetherShareOneFirstImpressionLetter()
         {
             Host.NewColony();
-            Host.Do("tick 700", "join Kira", "tick 200");
-            var letter = Host.Letter<ChoiceLetter_FirstImpression>();
+            Host.Do("tick 700", "join Kira", "join Tam", "tick 200");
+            var letter = Find.LetterStack.LettersListForReading.OfType<ChoiceLetter_FirstImpression>().Single();
             Assert.Equal("stranger", letter.arrivalClass);
+            Assert.Equal("First impression: Kira and Tam", letter.Label.ToString());
             Assert.Contains("Kira", letter.prose);
         }
 

@@ -39,8 +39,9 @@ namespace FictionPrimer.Tests
             Host.Do("join Kira", "tick 200");
             Assert.Null(Host.Letter<ChoiceLetter_FirstImpression>());
 
-            Host.Do("tick 700", "join Bo", "tick 200");
-            Assert.Equal("earned", Host.Letter<ChoiceLetter_FirstImpression>().arrivalClass);
+            Host.Do("tick 700", "join Bo", "join Tam rescued", "tick 200");
+            var classes = Find.LetterStack.LettersListForReading.OfType<ChoiceLetter_FirstImpression>().Select(l => l.arrivalClass);
+            Assert.Equal(new[] { "earned", "rescued-bedside" }, classes.OrderBy(c => c));
         }
 
         [Fact]
