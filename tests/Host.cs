@@ -29,13 +29,13 @@ namespace FictionPrimer.Tests
             return port;
         }
 
-        /// <summary>A fresh colony with default settings and the primer already written, through the host's own start.</summary>
+        /// <summary>A fresh colony with default settings (the window's tab and test status included) and the primer already written, through the host's own start.</summary>
         public static void NewColony(Action<FictionPrimerSettings> configure = null, string port = null)
         {
             GC.KeepAlive(typeof(FictionPrimerMod));   // the mod's assembly is loaded before the host loads the mod folder
             if (FictionPrimerMod.Settings == null) Program.Start(Port);   // loads the mod folder once
             var defaults = new FictionPrimerSettings();
-            foreach (var f in typeof(FictionPrimerSettings).GetFields(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+            foreach (var f in typeof(FictionPrimerSettings).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
                 f.SetValue(FictionPrimerMod.Settings, f.GetValue(defaults));
             configure?.Invoke(FictionPrimerMod.Settings);
             Program.Start(port ?? Port);
