@@ -1,7 +1,7 @@
 /*
  * Example host: plays the game's part for the mod, through the game/Unity stand-in in
  * stubs/RimWorld. It loads the mod folder, starts a small colony and reads one command per line:
- *   tick N | kill <pawn> [violent] | break <pawn> <Berserk|Tantrum|SadWander|HideInRoom> | join <pawn> [rescued]
+ *   tick N | kill <pawn> [sudden|violent|lingering] | break <pawn> <Berserk|Tantrum|SadWander|HideInRoom> | join <pawn> [rescued|refugee]
  *   select <pawn> | letters | open N | windows | close | click <label> | type <old> => <new> | settings | history
  *   debug <action label> | save <file> | load <file> | quit
  * Open windows are drawn after the window commands. Usage: mono Example.exe <llm-port>   (start stubs/LlmServer on that port first)
@@ -103,9 +103,11 @@ public static class Program
             case "kill":
                 var a = arg.Split(' ');
                 var victim = Find_(a[0]);
-                DamageInfo? dinfo = a.Length > 1 && a[1] == "violent"
-                    ? new DamageInfo { Def = new DamageDef { defName = "Cut", label = "cut" }, Amount = 40, Instigator = new Pawn { Name = new NameSingle("Raider"), factionInt = Find.FactionManager.AllFactions[1] } }
-                    : (DamageInfo?)null;
+                string how = a.Length > 1 ? a[1] : "lingering";
+                // violent: three hits logged over two seconds before a light killing cut; sudden: one heavy cut; lingering: no damage.
+                if (how == "violent") Find.BattleLog.Battles.Add(new Battle { Entries = Enumerable.Range(1, 3).Select(k => new LogEntry { Tick = Find.TickManager.TicksGame - 40 * k, ConcernsThings = { victim } }).ToList() });
+                DamageInfo? dinfo = how == "lingering" ? (DamageInfo?)null
+                    : new DamageInfo { Def = new DamageDef { defName = "Cut", label = "cut" }, Amount = how == "violent" ? 10 : 40, Instigator = new Pawn { Name = new NameSingle("Raider"), factionInt = Find.FactionManager.AllFactions[1] } };
                 victim.Kill(dinfo);
                 break;
             case "break":
@@ -118,6 +120,8 @@ public static class Program
             case "join":
                 var j = arg.Split(' ');
                 if (j.Length > 1 && j[1] == "rescued") Find_(j[0]).health.Downed = true;
+                // A refugee comes through the game's refugee quest, which lists the pawn among its targets.
+                if (j.Length > 1 && j[1] == "refugee") Find.QuestManager.QuestsListForReading.Add(new Quest { State = QuestState.Ongoing, root = new QuestScriptDef { defName = "Hospitality_Refugee" }, lookTargets = { Find_(j[0]) } });
                 Find_(j[0]).SetFaction(Faction.OfPlayer);
                 break;
             case "select": Find.Selector.ClearSelection(); Find.Selector.Select(Find_(arg)); break;

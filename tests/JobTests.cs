@@ -21,7 +21,7 @@ namespace FictionPrimer.Tests
         public void ColonistDeathReplacesTheGameLetterWithProseAndEpitaph()
         {
             Host.NewColony();
-            Host.Do("kill Jun violent", "tick 200");
+            Host.Do("kill Jun sudden", "tick 200");
             var letter = Host.Letter<ChoiceLetter_DeathMoment>();
             Assert.True(letter.generated);
             Assert.Equal("sudden", letter.deathClass);
@@ -34,7 +34,7 @@ namespace FictionPrimer.Tests
         public void MemorialWallOnHistoryStatisticsListsTheDead()
         {
             Host.NewColony();
-            Host.Do("click Continue", "kill Jun violent", "tick 200");
+            Host.Do("click Continue", "kill Jun sudden", "tick 200");
             string shown = Host.Do("history", "click Statistics", "click Memorial Wall", "windows");
             Assert.Contains("== Dialog_MemorialWall ==", shown);
             Assert.Contains("Jun 'Jun' Park", shown);
@@ -113,7 +113,7 @@ namespace FictionPrimer.Tests
         public void LettersSurviveSaveAndLoad()
         {
             Host.NewColony();
-            Host.Do("kill Jun violent", "tick 200");
+            Host.Do("kill Jun sudden", "tick 200");
             string prose = Host.Letter<ChoiceLetter_DeathMoment>().prose;
             string file = System.IO.Path.GetTempFileName();
             Host.Do("save " + file, "load " + file);

@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Verse;
 using Xunit;
 
@@ -8,15 +10,17 @@ namespace FictionPrimer.Tests
     public class RuleTests
     {
         [Fact]
-        public void DeathWithoutDamageIsLingeringAndIneligibleDeathsKeepTheGameLetter()
+        public void DeathClassFollowsTheHitsAndIneligibleDeathsKeepTheGameLetter()
         {
             Host.NewColony(s => s.deathMomentMinDays = 10);
             Host.Do("kill Mo", "tick 200");
             Assert.Equal("lingering", Host.Letter<ChoiceLetter_DeathMoment>().deathClass);
+            Host.Do("kill Jun violent", "tick 200");
+            Assert.Equal("violent", Host.Letter<ChoiceLetter_DeathMoment>().deathClass);
 
             // A colonist who joined after the start must have served the minimum days; an animal must be bonded.
-            Host.Do("tick 700", "join Kira", "tick 200", "kill Kira violent", "kill Spot violent", "tick 200");
-            Assert.Single(Find.LetterStack.LettersListForReading.OfType<ChoiceLetter_DeathMoment>());
+            Host.Do("tick 700", "join Kira", "tick 200", "kill Kira sudden", "kill Spot sudden", "tick 200");
+            Assert.Equal(2, Find.LetterStack.LettersListForReading.OfType<ChoiceLetter_DeathMoment>().Count());
             Assert.Equal(2, Find.LetterStack.LettersListForReading.Count(l => l.def.defName == "Death"));
         }
 
@@ -39,9 +43,10 @@ namespace FictionPrimer.Tests
             Host.Do("join Kira", "tick 200");
             Assert.Null(Host.Letter<ChoiceLetter_FirstImpression>());
 
-            Host.Do("tick 700", "join Bo", "join Tam rescued", "tick 200");
+            Host.NewColony();
+            Host.Do("tick 700", "join Bo", "join Tam rescued", "join Kira refugee", "tick 200");
             var classes = Find.LetterStack.LettersListForReading.OfType<ChoiceLetter_FirstImpression>().Select(l => l.arrivalClass);
-            Assert.Equal(new[] { "earned", "rescued-bedside" }, classes.OrderBy(c => c));
+            Assert.Equal(new[] { "earned", "refugee_group", "rescued-bedside" }, classes.OrderBy(c => c));
         }
 
         [Fact]
@@ -59,6 +64,17 @@ namespace FictionPrimer.Tests
         }
 
         [Fact]
+        public void CancelStopsAPrimerStillWaitingForTheModel()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);   // takes the connection and never answers
+            silent.Start();
+            Host.NewColony(port: ((IPEndPoint)silent.LocalEndpoint).Port.ToString());
+            Assert.Contains("generation canceled", Host.Do("click Cancel"));
+            Assert.Null(Host.Letter<ChoiceLetter_PrimerArchive>());
+            silent.Stop();
+        }
+
+        [Fact]
         public void PauseDailyCapAndBurstLimitTheCalls()
         {
             Host.NewColony(s => s.pauseAllGeneration = true);
@@ -66,12 +82,12 @@ namespace FictionPrimer.Tests
 
             // The primer spends the only call of the day, so the death keeps the game's letter.
             Host.NewColony(s => s.dailyCallCap = 1);
-            Host.Do("kill Jun violent", "tick 200");
+            Host.Do("kill Jun sudden", "tick 200");
             Assert.Null(Host.Letter<ChoiceLetter_DeathMoment>());
 
             // The second death within the burst window keeps the mod's letter, without prose.
             Host.NewColony(s => s.deathBurstThreshold = 2);
-            Host.Do("kill Jun violent", "kill Ada violent", "tick 200");
+            Host.Do("kill Jun sudden", "kill Ada sudden", "tick 200");
             var letters = Find.LetterStack.LettersListForReading.OfType<ChoiceLetter_DeathMoment>().ToList();
             Assert.Equal(new[] { true, false }, letters.Select(l => l.generated));
         }
@@ -80,7 +96,7 @@ namespace FictionPrimer.Tests
         public void FailedDeathProseKeepsTheGameTextUnderTheReason()
         {
             Host.NewColony(port: "1");
-            Host.Do("kill Jun violent", "tick 200");
+            Host.Do("kill Jun sudden", "tick 200");
             string text = Host.Letter<ChoiceLetter_DeathMoment>().Text.ToString();
             Assert.Contains("Endpoint unreachable", text);
             Assert.EndsWith("Jun has died.", text);
