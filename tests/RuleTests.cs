@@ -69,6 +69,7 @@ namespace FictionPrimer.Tests
             var silent = new TcpListener(IPAddress.Loopback, 0);   // takes the connection and never answers
             silent.Start();
             Host.NewColony(port: ((IPEndPoint)silent.LocalEndpoint).Port.ToString());
+            Assert.Contains("Writing the opening passage...", Host.Do("windows"));   // the keyed label
             Assert.Contains("generation canceled", Host.Do("click Cancel"));
             Assert.Null(Host.Letter<ChoiceLetter_PrimerArchive>());
             silent.Stop();
