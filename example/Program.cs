@@ -119,10 +119,12 @@ public static class Program
                 break;
             case "join":
                 var j = arg.Split(' ');
-                if (j.Length > 1 && j[1] == "rescued") Find_(j[0]).health.Downed = true;
+                var joiner = Find_(j[0]);
+                string route = j.Length > 1 ? j[1] : "";
+                if (route == "rescued") joiner.health.Downed = true;
                 // A refugee comes through the game's refugee quest, which lists the pawn among its targets.
-                if (j.Length > 1 && j[1] == "refugee") Find.QuestManager.QuestsListForReading.Add(new Quest { State = QuestState.Ongoing, root = new QuestScriptDef { defName = "Hospitality_Refugee" }, lookTargets = { Find_(j[0]) } });
-                Find_(j[0]).SetFaction(Faction.OfPlayer);
+                if (route == "refugee") Find.QuestManager.QuestsListForReading.Add(new Quest { State = QuestState.Ongoing, root = new QuestScriptDef { defName = "Hospitality_Refugee" }, lookTargets = { joiner } });
+                joiner.SetFaction(Faction.OfPlayer);
                 break;
             case "select": Find.Selector.ClearSelection(); Find.Selector.Select(Find_(arg)); break;
             case "letters":
