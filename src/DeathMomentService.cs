@@ -6,7 +6,7 @@
  * that carries that brief. The death then waits in pendingDeaths until ProcessPendingDeaths runs
  * on or after its stored tick; that pass picks a witness, splices a witness section into the
  * stored brief and starts generation. GenerateAsync calls the model off the main thread and routes
- * every letter update back through LongEventHandler.ExecuteWhenFinished, where Prepend colours
+ * every letter update back through PrimerGameComponent.RunOnMainThread, where Prepend colours
  * names and writes the prose ahead of the original text. GenerateForLetter reruns generation from
  * a letter's stored brief.
  */
@@ -715,11 +715,11 @@ namespace FictionPrimer
             string originalText = letter.originalText ?? "";
 
             // Run on a background thread; only touch RimWorld state from the main
-            // thread via LongEventHandler.ExecuteWhenFinished.
+            // thread via PrimerGameComponent.RunOnMainThread.
             letter.Text = "<i>(Generating prose...)</i>\n\n" + originalText;
 
             // Task.Run moves the network wait off the game thread. Every write to the letter
-            // inside it goes through LongEventHandler.ExecuteWhenFinished.
+            // inside it goes through PrimerGameComponent.RunOnMainThread.
             Task.Run(async () =>
             {
                 try
@@ -733,7 +733,7 @@ namespace FictionPrimer
                     if (string.IsNullOrEmpty(trimmed))
                     {
                         Log.Warning("[Fiction Primer] death moment generation returned empty content; letter will show error");
-                        LongEventHandler.ExecuteWhenFinished(() =>
+                        PrimerGameComponent.RunOnMainThread(() =>
                         {
                             if (letter != null)
                                 letter.Text = PrimerGameComponent.BuildLetterErrorBody("empty content", originalText);
@@ -746,7 +746,7 @@ namespace FictionPrimer
                     if (string.IsNullOrEmpty(prose))
                     {
                         Log.Warning("[Fiction Primer] death moment generation produced no usable prose; letter will show error");
-                        LongEventHandler.ExecuteWhenFinished(() =>
+                        PrimerGameComponent.RunOnMainThread(() =>
                         {
                             if (letter != null)
                                 letter.Text = PrimerGameComponent.BuildLetterErrorBody("empty content", originalText);
@@ -755,7 +755,7 @@ namespace FictionPrimer
                     }
                     // On success, Prepend runs on the main thread with the names list captured by
                     // the caller.
-                    LongEventHandler.ExecuteWhenFinished(() => Prepend(letter, originalText, prose, epitaph, names));
+                    PrimerGameComponent.RunOnMainThread(() => Prepend(letter, originalText, prose, epitaph, names));
                 }
                 catch (Exception e)
                 {
@@ -763,7 +763,7 @@ namespace FictionPrimer
                     // body uses this text.
                     string msg = e.Message;
                     Log.Warning("[Fiction Primer] Death moment generation failed: " + msg);
-                    LongEventHandler.ExecuteWhenFinished(() =>
+                    PrimerGameComponent.RunOnMainThread(() =>
                     {
                         if (letter != null)
                             letter.Text = PrimerGameComponent.BuildLetterErrorBody(msg, originalText);
@@ -1304,11 +1304,11 @@ namespace FictionPrimer
 
             // Each environment line sits in its own try, so one failing lookup drops only that
             // line and the rest of the brief is still built.
-            try { sb.AppendLine($"Season: {GenLocalDate.Season(deceased.Map)}"); } catch { }
+            try { sb.AppendLine($"Season: {GenLocalDate.Season(deceased.MapHeld)}"); } catch { }
             try { sb.AppendLine("Outdoor air: " + PrimerGameComponent.DescribeTemperature(deceased.MapHeld.mapTemperature.OutdoorTemp)); } catch { }
             try
             {
-                int hour = GenLocalDate.HourOfDay(deceased.Map);
+                int hour = GenLocalDate.HourOfDay(deceased.MapHeld);
                 sb.AppendLine($"Time of day: {hour:00}:00");
             }
             catch { }

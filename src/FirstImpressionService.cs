@@ -1037,7 +1037,7 @@ Output: one paragraph (80-120 words) from the observer's vantage, immediately fo
 
         /// <summary>
         /// Runs the model request on a thread-pool task and routes every letter change through
-        /// LongEventHandler.ExecuteWhenFinished instead of writing the letter from the worker
+        /// PrimerGameComponent.RunOnMainThread instead of writing the letter from the worker
         /// thread. Settings are read once on the calling thread and passed in. Empty or
         /// whitespace-only output and any exception both replace the letter body with what
         /// BuildLetterErrorBody builds from the reason and originalText.
@@ -1060,14 +1060,14 @@ Output: one paragraph (80-120 words) from the observer's vantage, immediately fo
                     if (string.IsNullOrEmpty(trimmed))
                     {
                         Log.Warning($"[Fiction Primer] first impression generation returned empty content (class={letter?.arrivalClass}); letter will show error");
-                        LongEventHandler.ExecuteWhenFinished(() =>
+                        PrimerGameComponent.RunOnMainThread(() =>
                         {
                             if (letter != null)
                                 letter.Text = PrimerGameComponent.BuildLetterErrorBody("empty content", letter.originalText);
                         });
                         return;
                     }
-                    LongEventHandler.ExecuteWhenFinished(() => OnGenerated(letter, trimmed, names));
+                    PrimerGameComponent.RunOnMainThread(() => OnGenerated(letter, trimmed, names));
                 }
                 catch (Exception ex)
                 {
@@ -1075,7 +1075,7 @@ Output: one paragraph (80-120 words) from the observer's vantage, immediately fo
                     // not the exception.
                     string msg = ex.Message;
                     Log.Warning("[Fiction Primer] First impression generation failed: " + msg);
-                    LongEventHandler.ExecuteWhenFinished(() =>
+                    PrimerGameComponent.RunOnMainThread(() =>
                     {
                         if (letter != null)
                             letter.Text = PrimerGameComponent.BuildLetterErrorBody(msg, letter.originalText);

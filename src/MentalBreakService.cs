@@ -383,7 +383,7 @@ namespace FictionPrimer
 
         /// <summary>
         /// Runs the model request on a thread-pool task and hands every outcome back through
-        /// LongEventHandler.ExecuteWhenFinished, so the letter's text is assigned only from queued
+        /// PrimerGameComponent.RunOnMainThread, so the letter's text is assigned only from queued
         /// actions and not from the worker thread.
         /// </summary>
         private static void GenerateAsync(
@@ -406,14 +406,14 @@ namespace FictionPrimer
                     if (string.IsNullOrEmpty(trimmed))
                     {
                         Log.Warning("[Fiction Primer] mental break generation returned empty content; letter will show error");
-                        LongEventHandler.ExecuteWhenFinished(() =>
+                        PrimerGameComponent.RunOnMainThread(() =>
                         {
                             if (letter is not null)
                                 letter.Text = PrimerGameComponent.BuildLetterErrorBody("empty content", originalText);
                         });
                         return;
                     }
-                    LongEventHandler.ExecuteWhenFinished(() => Prepend(letter, originalText, trimmed, names));
+                    PrimerGameComponent.RunOnMainThread(() => Prepend(letter, originalText, trimmed, names));
                 }
                 catch (Exception ex)
                 {
@@ -421,7 +421,7 @@ namespace FictionPrimer
                     // text and not the exception.
                     string msg = ex.Message;
                     Log.Warning("[Fiction Primer] Mental break generation failed: " + msg);
-                    LongEventHandler.ExecuteWhenFinished(() =>
+                    PrimerGameComponent.RunOnMainThread(() =>
                     {
                         if (letter is not null)
                             letter.Text = PrimerGameComponent.BuildLetterErrorBody(msg, originalText);

@@ -8,6 +8,7 @@
  * TakeSnapshotPortrait drains. After a load it also restores letters left showing the placeholder.
  */
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -385,6 +386,18 @@ namespace FictionPrimer
             // has run ExposeData.
             if (everColonistIds == null) everColonistIds = new HashSet<int>();
             everColonistIds.Add(pawn.thingIDNumber);
+        }
+
+        /// <summary>Results of background requests, waiting for the next frame on the main thread.</summary>
+        private static readonly ConcurrentQueue<Action> mainThreadActions = new ConcurrentQueue<Action>();
+
+        /// <summary>Hands an action from a worker thread to the main thread; GameComponentUpdate runs it.</summary>
+        public static void RunOnMainThread(Action action) => mainThreadActions.Enqueue(action);
+
+        public override void GameComponentUpdate()
+        {
+            base.GameComponentUpdate();
+            while (mainThreadActions.TryDequeue(out var action)) action();
         }
 
         public override void GameComponentTick()
@@ -814,7 +827,7 @@ namespace FictionPrimer
             }
 
             // The worker ends in exactly one of three callbacks, each handed to
-            // LongEventHandler.ExecuteWhenFinished: success, cancellation through the token, or
+            // RunOnMainThread: success, cancellation through the token, or
             // any other exception as OnFailed with its message.
             currentTask = Task.Run(async () =>
             {
@@ -822,17 +835,17 @@ namespace FictionPrimer
                 {
                     var result = await LLMClient.GenerateWithMetadataAsync(
                         settings.systemPrompt, userPrompt, settings, token).ConfigureAwait(false);
-                    Verse.LongEventHandler.ExecuteWhenFinished(
+                    RunOnMainThread(
                         () => OnGenerated(title, result.Content, result.Truncated, promptForCache, nameSnapshot));
                 }
                 catch (OperationCanceledException)
                 {
-                    Verse.LongEventHandler.ExecuteWhenFinished(OnCanceled);
+                    RunOnMainThread(OnCanceled);
                 }
                 catch (Exception ex)
                 {
                     string msg = ex.Message;
-                    Verse.LongEventHandler.ExecuteWhenFinished(() => OnFailed(msg));
+                    RunOnMainThread(() => OnFailed(msg));
                 }
             });
         }

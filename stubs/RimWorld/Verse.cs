@@ -290,6 +290,7 @@ namespace Verse
     public abstract class GameComponent : IExposable
     {
         public virtual void GameComponentTick() { }
+        public virtual void GameComponentUpdate() { }
         public virtual void FinalizeInit() { }
         public virtual void StartedNewGame() { }
         public virtual void LoadedGame() { }
@@ -337,6 +338,12 @@ namespace Verse
             tickManager.TicksGame++;
             foreach (var c in components.ToList()) c.GameComponentTick();
         }
+
+        /// <summary>One frame on the main thread, paused or not.</summary>
+        public void UpdatePlay()
+        {
+            foreach (var c in components.ToList()) c.GameComponentUpdate();
+        }
     }
 
     public class Selector
@@ -373,7 +380,23 @@ namespace Verse
     public static class LongEventHandler
     {
         private static readonly Queue<Action> queue = new Queue<Action>();
-        public static void ExecuteWhenFinished(Action action) { lock (queue) queue.Enqueue(action); }
+        private static volatile bool inEvent;
+
+        /// <summary>As in the game: queued while a long event runs, else run at once on the caller's thread.</summary>
+        public static void ExecuteWhenFinished(Action action)
+        {
+            if (!inEvent) { action(); return; }
+            lock (queue) queue.Enqueue(action);
+        }
+
+        /// <summary>Runs a host step (starting or loading a game) as the game's long event, then what it queued.</summary>
+        public static void RunLongEvent(Action step)
+        {
+            inEvent = true;
+            try { step(); }
+            finally { inEvent = false; }
+            RunQueued();
+        }
 
         /// <summary>Runs every queued action, including ones queued while running; the host calls this between frames.</summary>
         public static int RunQueued()
