@@ -398,7 +398,7 @@ namespace Verse
             RunQueued();
         }
 
-        /// <summary>Runs every queued action, including ones queued while running; the host calls this between frames.</summary>
+        /// <summary>Runs every queued action, including ones queued while running; a long event calls this as it ends.</summary>
         public static int RunQueued()
         {
             int n = 0;
