@@ -42,13 +42,10 @@ public static class Program
         mod = mod ?? LoadedModManager.LoadMod(root);
         // The mod's settings point at the language-model stand-in on this machine.
         SetSetting("apiBaseUrl", "http://127.0.0.1:" + llmPort + "/v1");
-        LongEventHandler.RunLongEvent(() =>
-        {
-            NewGame();
-            Current.Game.components.ForEach(c => c.StartedNewGame());
-            LongEventHandler.RunQueued();
-            Current.Game.components.ForEach(c => c.FinalizeInit());
-        });
+        NewGame();
+        Current.Game.components.ForEach(c => c.StartedNewGame());
+        LongEventHandler.RunQueued();
+        Current.Game.components.ForEach(c => c.FinalizeInit());
         Settle();
     }
 
@@ -147,25 +144,23 @@ public static class Program
                 break;
             case "save": Scribe.SaveTo(arg, "savegame", Current.Game); break;
             case "load":
-                LongEventHandler.RunLongEvent(() =>
-                {
-                    NewGame();
-                    Scribe.LoadFrom(arg, Current.Game);
-                    Current.Game.components.ForEach(c => c.LoadedGame());
-                    Current.Game.components.ForEach(c => c.FinalizeInit());
-                });
+                NewGame();
+                Scribe.LoadFrom(arg, Current.Game);
+                Current.Game.components.ForEach(c => c.LoadedGame());
+                Current.Game.components.ForEach(c => c.FinalizeInit());
                 break;
             default: Console.WriteLine("unknown command"); return;
         }
     }
 
-    /// <summary>Runs frames while the mod's background requests finish and hand back their results, then prints what happened.</summary>
+    /// <summary>Waits for the mod's background requests and runs their main-thread callbacks, then prints what happened.</summary>
     public static void Settle(bool showWindows = true)
     {
-        for (int frame = 0; frame < 8; frame++)
+        for (int idle = 0; idle < 8; )
         {
             Thread.Sleep(100);
-            Current.Game.UpdatePlay();
+            idle = LongEventHandler.RunQueued() > 0 ? 0 : idle + 1;
+            Current.Game.UpdatePlay();   // a frame: the mod's background results land here
         }
         foreach (var l in Log.Lines) Console.WriteLine("log: " + l);
         Log.Lines.Clear();

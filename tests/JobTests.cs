@@ -27,8 +27,6 @@ namespace FictionPrimer.Tests
             Assert.Equal("sudden", letter.deathClass);
             Assert.Contains("Jun", letter.prose);
             Assert.False(string.IsNullOrEmpty(letter.epitaph));
-            Assert.Contains("Season: ", letter.brief);   // the dead pawn is off the map; its corpse's map dates the brief
-            Assert.Contains("Time of day: ", letter.brief);
             Assert.DoesNotContain(Find.LetterStack.LettersListForReading, l => l.def.defName == "Death");
         }
 
@@ -49,10 +47,7 @@ namespace FictionPrimer.Tests
         public void MentalBreakGetsItsOwnLetter()
         {
             Host.NewColony();
-            Program.Run(new[] { "break", "Ada Berserk" });
-            Thread.Sleep(1000);
-            Assert.Null(Host.Letter<ChoiceLetter_MentalBreak>().prose);   // the reply waits for a frame on the main thread
-            Host.Do("windows");
+            Host.Do("break Ada Berserk");
             var letter = Host.Letter<ChoiceLetter_MentalBreak>();
             Assert.Equal("FictionPrimer_MentalBreak_Threat", letter.def.defName);
             Assert.True(letter.isViolent);

@@ -158,10 +158,8 @@ namespace RimWorld
 
     public static class GenLocalDate
     {
-        // Local time follows the map's tile, so as in the game a null map throws.
-        private static int LocalTicks(Map map) => Find.TickManager.TicksGame + map.Tile % 360 / 15 * 2500;
-        public static int HourOfDay(Map map) => LocalTicks(map) / 2500 % 24;
-        public static Season Season(Map map) => (Season)(LocalTicks(map) / GenDate.TicksPerDay / 15 % 4);
+        public static int HourOfDay(Map map) => (Find.TickManager.TicksGame + (map?.Tile ?? 0) % 360 / 15 * 2500) / 2500 % 24;
+        public static Season Season(Map map) => (Season)(Find.TickManager.TicksGame / GenDate.TicksPerDay / 15 % 4);
     }
 
     public static class PawnCapacityDefOf

@@ -380,25 +380,9 @@ namespace Verse
     public static class LongEventHandler
     {
         private static readonly Queue<Action> queue = new Queue<Action>();
-        private static volatile bool inEvent;
+        public static void ExecuteWhenFinished(Action action) { lock (queue) queue.Enqueue(action); }
 
-        /// <summary>As in the game: queued while a long event runs, else run at once on the caller's thread.</summary>
-        public static void ExecuteWhenFinished(Action action)
-        {
-            if (!inEvent) { action(); return; }
-            lock (queue) queue.Enqueue(action);
-        }
-
-        /// <summary>Runs a host step (starting or loading a game) as the game's long event, then what it queued.</summary>
-        public static void RunLongEvent(Action step)
-        {
-            inEvent = true;
-            try { step(); }
-            finally { inEvent = false; }
-            RunQueued();
-        }
-
-        /// <summary>Runs every queued action, including ones queued while running; a long event calls this as it ends.</summary>
+        /// <summary>Runs every queued action, including ones queued while running; the host calls this between frames.</summary>
         public static int RunQueued()
         {
             int n = 0;
