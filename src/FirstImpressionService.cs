@@ -555,7 +555,7 @@ Output: one paragraph (80-120 words) from the observer's vantage, immediately fo
             }
         }
 
-        // ---- Class B: merge-or-create batch with class-specific settling ----
+        // ---- Merge-or-create batch with class-specific settling ----
 
         // Try to merge into an existing pending batch of the SAME arrival class
         // that has NOT yet hit its process tick. The class constraint is load-
@@ -606,7 +606,7 @@ Output: one paragraph (80-120 words) from the observer's vantage, immediately fo
             });
         }
 
-        // ---- Class A: explicit arrival classification ----
+        // ---- Explicit arrival classification ----
 
         /// <summary>
         /// Returns one of: "reunion", "earned", "rescued-bedside", "rescued", "chased",
@@ -906,7 +906,7 @@ Output: one paragraph (80-120 words) from the observer's vantage, immediately fo
             // witness and why it was picked.
             Pawn observer = SelectObserver(pa, out observerReason);
 
-            // Class-D: absorb any vanilla join letter describing the same arrival
+            // Absorb any vanilla join letter describing the same arrival
             // into our letter so the player doesn't see two letters. Applies only
             // to rescue-class briefs (rescued and rescued-bedside) - other brief
             // classes describe different content and shouldn't suppress vanilla's
@@ -1445,7 +1445,7 @@ Output: one paragraph (80-120 words) from the observer's vantage, immediately fo
             return sb.ToString();
         }
 
-        // ---- Class C: per-class allowed arrival cues ----
+        // ---- Per-class allowed arrival cues ----
 
         /// <summary>
         /// Best-effort detection of what cues the colony plausibly projects on
@@ -1984,7 +1984,7 @@ Output: one paragraph (80-120 words) from the observer's vantage, immediately fo
             // that was removed.
             string label = !string.IsNullOrEmpty(absorbed?.Label) ? absorbed.Label : BuildLetterLabel(pa.ArrivalClass, names);
 
-            // Class-D: if we absorbed a vanilla letter, seed letter.Text with the absorbed body
+            // If we absorbed a vanilla letter, seed letter.Text with the absorbed body
             // and pre-set originalText so the OnGenerated rebind keeps it.
             string absorbedBody = absorbed?.Text;
             // Example: with an absorbed body 'X joined.' the initial text is the italic
@@ -2043,7 +2043,7 @@ Output: one paragraph (80-120 words) from the observer's vantage, immediately fo
             return letter;
         }
 
-        // ---------------- Class D: vanilla-letter absorption for rescue arrivals ----------------
+        // ---------------- Vanilla-letter absorption for rescue arrivals ----------------
 
         // Carries vanilla letter content (label + body) into the rescue brief so the
         // LLM has quest context to draw specific detail from, plus the LetterDef so
