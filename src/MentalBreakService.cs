@@ -6,8 +6,9 @@
  * GenerateAsync. The brief, break class, violence flag and original text are stored on the custom
  * letter. That stored state lets GenerateForLetter regenerate later from the same brief without
  * rereading the pawn. GenerateAsync calls the model off the main thread and queues the letter
- * update back through LongEventHandler, either Prepend with colored prose or an error body. The
- * system prompt is assembled from fixed text blocks chosen by break class and violence.
+ * update back through PrimerGameComponent.RunOnMainThread, either Prepend with colored prose or
+ * an error body. The system prompt is assembled from fixed text blocks chosen by break class and
+ * violence.
  */
 using System;
 using System.Collections.Generic;
@@ -235,7 +236,7 @@ namespace FictionPrimer
             // The name set for coloring holds the game-wide names plus this pawn's, compared
             // ordinally so case variants stay distinct. It is then sorted longest first, so a full
             // name comes before the shorter first name it contains.
-            var names = new System.Collections.Generic.HashSet<string>(PrimerGameComponent.CollectNames(), System.StringComparer.Ordinal);
+            var names = new HashSet<string>(PrimerGameComponent.CollectNames(), StringComparer.Ordinal);
             PrimerGameComponent.AddName(names, pawn.Name);
             var namesSortedLongestFirst = names.OrderByDescending(n => n.Length).ToList();
 
@@ -317,12 +318,12 @@ namespace FictionPrimer
 
             // Names come from the stored pawnName rather than the live pawn: 'Marta Vex' adds
             // 'Marta Vex', 'Marta' and 'Vex', while single-character pieces are dropped.
-            var names = new System.Collections.Generic.HashSet<string>(PrimerGameComponent.CollectNames(), System.StringComparer.Ordinal);
+            var names = new HashSet<string>(PrimerGameComponent.CollectNames(), StringComparer.Ordinal);
             if (!string.IsNullOrEmpty(letter.pawnName))
             {
                 names.Add(letter.pawnName);
-                foreach (var first in letter.pawnName.Split(' '))
-                    if (first.Length >= 2) names.Add(first);
+                foreach (var part in letter.pawnName.Split(' '))
+                    if (part.Length >= 2) names.Add(part);
             }
             var namesSortedLongestFirst = names.OrderByDescending(n => n.Length).ToList();
 
@@ -354,12 +355,12 @@ namespace FictionPrimer
                 Log.Warning("[Fiction Primer] FictionPrimer_MentalBreak_* defs missing - keeping vanilla letter");
                 return null;
             }
-            string stub = "<i>Generating...</i>\n\n" + originalText;
+            string initialText = "<i>Generating...</i>\n\n" + originalText;
             // The cast requires both FictionPrimer_MentalBreak defs to create
             // ChoiceLetter_MentalBreak letters; with any other letter class it throws.
             var custom = (ChoiceLetter_MentalBreak)LetterMaker.MakeLetter(
                 vanilla.Label,
-                stub,
+                initialText,
                 def,
                 (Faction)null,
                 (Quest)null);
@@ -638,7 +639,7 @@ namespace FictionPrimer
 
             // Writes no location line when the pawn has no room; psychologically outdoor rooms
             // report the map's biome, and indoor rooms report their role label or 'indoors'.
-            var room = RegionAndRoomQuery.GetRoom(pawn);
+            var room = pawn.GetRoom();
             if (room is not null)
             {
                 if (room.PsychologicallyOutdoors)
