@@ -635,7 +635,7 @@ Output: one paragraph (80-120 words) from the observer's vantage, immediately fo
                 && state.PreviousHostFaction != Faction.OfPlayer;
             // A pawn already lying in a bed reads as recovery in progress.
             bool spawnedInBedOrFacility = pawn.Spawned && pawn.Map != null
-                && Verse.GridsUtility.GetEdifice(pawn.Position, pawn.Map) is RimWorld.Building_Bed;
+                && pawn.Position.GetEdifice(pawn.Map) is Building_Bed;
             // Bed-rest or downed with no other-faction context routes to the
             // bedside class: the rescue happened earlier, the person is joinable now.
             if (!fromOtherFactionRescue && (spawnedInBedOrFacility || pawn.Downed))
@@ -1605,7 +1605,7 @@ Output: one paragraph (80-120 words) from the observer's vantage, immediately fo
             var pos = observer.Position;
 
             // Observer's room
-            Room observerRoom = Verse.RegionAndRoomQuery.GetRoom(observer, RegionType.Set_All);
+            Room observerRoom = observer.GetRoom(RegionType.Set_All);
             // The room line appears only for indoor rooms; an outdoor observer gets none.
             if (observerRoom != null && observerRoom.PsychologicallyOutdoors == false)
             {
@@ -1821,7 +1821,7 @@ Output: one paragraph (80-120 words) from the observer's vantage, immediately fo
             if (p.Spawned && p.Map != null && p.Position != IntVec3.Invalid)
             {
                 // The label falls back to defName, then to 'bed'.
-                if (Verse.GridsUtility.GetEdifice(p.Position, p.Map) is Building_Bed bed)
+                if (p.Position.GetEdifice(p.Map) is Building_Bed bed)
                     bedLabel = bed.def?.label ?? bed.def?.defName ?? "bed";
             }
             if (bedLabel != null)
@@ -1829,7 +1829,7 @@ Output: one paragraph (80-120 words) from the observer's vantage, immediately fo
             else
                 sb.AppendLine("In bed: no (upright at consent; recovered enough to stand)");
 
-            string roomRole = Verse.RegionAndRoomQuery.GetRoom(p, RegionType.Set_All)?.Role?.label;
+            string roomRole = p.GetRoom(RegionType.Set_All)?.Role?.label;
             if (!string.IsNullOrEmpty(roomRole))
                 sb.AppendLine($"Room: {roomRole}");
 
@@ -1996,8 +1996,8 @@ Output: one paragraph (80-120 words) from the observer's vantage, immediately fo
             // The cast relies on the def's letter class being ChoiceLetter_FirstImpression, since
             // MakeLetter builds the instance from the def.
             var letter = (ChoiceLetter_FirstImpression)LetterMaker.MakeLetter(
-                (TaggedString)label,
-                (TaggedString)initialBody,
+                label,
+                initialBody,
                 def);
             // If we absorbed, overwrite the def reference so related code sees the rescue def.
             if (absorbed?.Def != null) letter.def = absorbed.Def;

@@ -821,7 +821,7 @@ namespace FictionPrimer
             // Auto-open a non-blocking progress dialog so the player sees that
             // generation has started and has a visible Cancel control. Only if
             // we're in actual gameplay.
-            if (Verse.Current.ProgramState == ProgramState.Playing)
+            if (Current.ProgramState == ProgramState.Playing)
             {
                 Find.WindowStack.Add(new Dialog_PrimerProgress(this));
             }
@@ -896,14 +896,14 @@ namespace FictionPrimer
             // "Details:".
             string body = friendly + "\n\nCheck Mod Settings (URL, key, model), then retry.\n\nDetails: " + (error ?? "(no message)");
             var letter = LetterMaker.MakeLetter(
-                (TaggedString)"Primer generation failed",
-                (TaggedString)body,
+                "Primer generation failed",
+                body,
                 LetterDefOf.NegativeEvent);
             // A failure is reported twice, as a negative letter and a modal box whose Retry calls
             // Generate again.
             Find.LetterStack.ReceiveLetter(letter);
             Find.WindowStack.Add(new Dialog_MessageBox(
-                (TaggedString)body,
+                body,
                 "Retry", () => Generate(),
                 "Close", null,
                 "Primer generation failed"));
@@ -988,8 +988,8 @@ namespace FictionPrimer
             var archiveDef = DefDatabase<LetterDef>.GetNamedSilentFail("FictionPrimer_PrimerArchive")
                 ?? LetterDefOf.NeutralEvent;
             var letter = LetterMaker.MakeLetter(
-                (TaggedString)(cachedTitle ?? "Primer"),
-                (TaggedString)cachedBody,
+                cachedTitle ?? "Primer",
+                cachedBody,
                 archiveDef);
             // Received through the normal path with its default sound, unlike
             // ReceiveLetterSilently.
@@ -1124,7 +1124,7 @@ namespace FictionPrimer
             if (string.IsNullOrEmpty(body)) return body;
             // Use Verse.ColoredText's name color instead of our own hex
             // constant so the mod follows the game's palette.
-            string accent = ColorUtility.ToHtmlStringRGB(Verse.ColoredText.NameColor);
+            string accent = ColorUtility.ToHtmlStringRGB(ColoredText.NameColor);
             string openColor = "<color=#" + accent + ">";
             string closeColor = "</color>";
             // Longer names sorted first by CollectNames, so a full name matches
