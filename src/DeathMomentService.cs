@@ -584,7 +584,6 @@ namespace FictionPrimer
             var names = new HashSet<string>(PrimerGameComponent.CollectNames(), StringComparer.Ordinal);
             // Only the deceased's name is added explicitly. A witness named in the stored brief
             // gets colour only if CollectNames already returns that name.
-            List<string> nameListForRegen;
             if (!string.IsNullOrEmpty(letter.deceasedName))
             {
                 names.Add(letter.deceasedName);
@@ -594,7 +593,7 @@ namespace FictionPrimer
                 foreach (var tok in letter.deceasedName.Split(' '))
                     if (tok.Length >= 2) names.Add(tok);
             }
-            nameListForRegen = names.OrderByDescending(n => n.Length).ToList();
+            var nameListForRegen = names.OrderByDescending(n => n.Length).ToList();
 
             // Toasts default to on when settings are missing.
             if (FictionPrimerMod.Settings?.showGenerationToasts ?? true) Messages.Message("Fiction Primer: generating death moment...", MessageTypeDefOf.NeutralEvent, false);

@@ -711,8 +711,8 @@ namespace FictionPrimer
             // already blocked and a status already shows when the worker runs.
             testInFlight = true;
             testStatus = "Sending small test request...";
-            // Use the in-window settings so the test reflects unsaved field edits.
-            var snapshot = this;
+            // The request uses this settings object itself, so the test reflects unsaved field
+            // edits.
             // Runs off the GUI thread, so the window keeps drawing while the request waits; the
             // result comes back only through the two fields.
             System.Threading.Tasks.Task.Run(async () =>
@@ -724,7 +724,7 @@ namespace FictionPrimer
                     var content = await LLMClient.GenerateAsync(
                         "Reply with only the single word: ok.",
                         "Connection test from Rimworld Fiction Primer mod.",
-                        snapshot,
+                        this,
                         default(System.Threading.CancellationToken)).ConfigureAwait(false);
                     // A null reply becomes empty, so "OK - reply: " is still written.
                     var trimmed = (content ?? "").Trim();

@@ -321,18 +321,16 @@ namespace FictionPrimer
             if (letter is ChoiceLetter_DeathMoment dm)
             {
                 string currentText = dm.Text.RawText;
-                string saved = dm.originalText;
-                bool wasGenerated = dm.generated;
                 // All three letter types are tested the same way: the text is replaced only when
                 // the letter is not marked generated and its current text contains the
                 // placeholder. Other letter types always return false.
-                if (!wasGenerated && !string.IsNullOrEmpty(currentText)
+                if (!dm.generated && !string.IsNullOrEmpty(currentText)
                     && currentText.Contains(GeneratingPlaceholder))
                 {
                     // Without a saved original there is nothing to put back, so the placeholder
                     // stays visible and the letter is not counted.
-                    if (string.IsNullOrEmpty(saved)) return false;
-                    dm.Text = saved;
+                    if (string.IsNullOrEmpty(dm.originalText)) return false;
+                    dm.Text = dm.originalText;
                     return true;
                 }
                 return false;
@@ -341,13 +339,11 @@ namespace FictionPrimer
             if (letter is ChoiceLetter_MentalBreak mb)
             {
                 string currentText = mb.Text.RawText;
-                string saved = mb.originalText;
-                bool wasGenerated = mb.generated;
-                if (!wasGenerated && !string.IsNullOrEmpty(currentText)
+                if (!mb.generated && !string.IsNullOrEmpty(currentText)
                     && currentText.Contains(GeneratingPlaceholder))
                 {
-                    if (string.IsNullOrEmpty(saved)) return false;
-                    mb.Text = saved;
+                    if (string.IsNullOrEmpty(mb.originalText)) return false;
+                    mb.Text = mb.originalText;
                     return true;
                 }
                 return false;
@@ -356,13 +352,11 @@ namespace FictionPrimer
             if (letter is ChoiceLetter_FirstImpression fi)
             {
                 string currentText = fi.Text.RawText;
-                string saved = fi.originalText;
-                bool wasGenerated = fi.generated;
-                if (!wasGenerated && !string.IsNullOrEmpty(currentText)
+                if (!fi.generated && !string.IsNullOrEmpty(currentText)
                     && currentText.Contains(GeneratingPlaceholder))
                 {
-                    if (string.IsNullOrEmpty(saved)) return false;
-                    fi.Text = saved;
+                    if (string.IsNullOrEmpty(fi.originalText)) return false;
+                    fi.Text = fi.originalText;
                     return true;
                 }
                 return false;
@@ -809,9 +803,6 @@ namespace FictionPrimer
             // Fresh CTS per generation so canceling one doesn't poison the next.
             cts = new CancellationTokenSource();
             var token = cts.Token;
-            // Copied into locals so the task and the callbacks use this call's prompt and names,
-            // not fields a later call might change.
-            string promptForCache = userPrompt;
             // Names are gathered now, when the request is sent, so colouring uses the pawns
             // present at request time rather than when the reply arrives.
             var nameSnapshot = CollectNames();
@@ -836,7 +827,7 @@ namespace FictionPrimer
                     var result = await LLMClient.GenerateWithMetadataAsync(
                         settings.systemPrompt, userPrompt, settings, token).ConfigureAwait(false);
                     RunOnMainThread(
-                        () => OnGenerated(title, result.Content, result.Truncated, promptForCache, nameSnapshot));
+                        () => OnGenerated(title, result.Content, result.Truncated, userPrompt, nameSnapshot));
                 }
                 catch (OperationCanceledException)
                 {
