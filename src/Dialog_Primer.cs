@@ -76,7 +76,7 @@ namespace FictionPrimer
             Text.Font = GameFont.Small;
 
             // Leaves the 42-pixel title plus 12 pixels of gap above the body.
-            float bodyTop = 54f;
+            float bodyTop = TitleHeight + Padding;
             float bodyBottomReserve = truncated ? TruncationFooterHeight + Padding : 0f;
             // With an inRect height of 620 and a truncated passage, the body area is 620 - 54 - 36
             // - 34 - 12 = 484 tall.
