@@ -504,7 +504,7 @@ namespace FictionPrimer
             // CollectNames already returned, leaves a single copy.
             var names = new HashSet<string>(PrimerGameComponent.CollectNames(), StringComparer.Ordinal);
             PrimerGameComponent.AddName(names, pd.Deceased.Name);
-            if (witness  != null) PrimerGameComponent.AddName(names, witness .Name);
+            if (witness != null) PrimerGameComponent.AddName(names, witness.Name);
             // Longest first, so a full name such as "Ann Rees" comes ahead of a shorter name
             // contained in it, such as "Ann", in the list given to Colorize.
             var nameList = names.OrderByDescending(n => n.Length).ToList();

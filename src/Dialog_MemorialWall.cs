@@ -678,7 +678,7 @@ namespace FictionPrimer
             float exBlockBottom = hasPortrait
                 ? exY + Mathf.Max(LargePortraitSize, bodyH)
                 : bodyRect.yMax;
-            const float ExCopyButtonHeight = 28f;
+            const float FooterButtonHeight = 28f;
             // Buttons are 140 wide and stepped 148 apart; each optional button advances footerX
             // only when drawn.
             float footerY = exBlockBottom + 8f;
@@ -690,13 +690,13 @@ namespace FictionPrimer
                 // The action runs on the letter. This entry's Body and Generated are copies and do
                 // not change until the list is rebuilt.
                 string label = e.Generated ? "Re-roll prose" : "Generate prose";
-                if (Widgets.ButtonText(new Rect(footerX, footerY, 140f, ExCopyButtonHeight), label))
+                if (Widgets.ButtonText(new Rect(footerX, footerY, 140f, FooterButtonHeight), label))
                     e.GenerateAction();
                 footerX += 148f;
             }
 
             // Copy to clipboard (always available).
-            if (Widgets.ButtonText(new Rect(footerX, footerY, 140f, ExCopyButtonHeight), "Copy"))
+            if (Widgets.ButtonText(new Rect(footerX, footerY, 140f, FooterButtonHeight), "Copy"))
             {
                 // Rich-text tags are stripped before copying, so "<i>Rest</i>" is copied as
                 // "Rest".
@@ -709,7 +709,7 @@ namespace FictionPrimer
             // (currently only the primer entry).
             if (e.OpenAction != null)
             {
-                if (Widgets.ButtonText(new Rect(footerX, footerY, 140f, ExCopyButtonHeight), "View in full"))
+                if (Widgets.ButtonText(new Rect(footerX, footerY, 140f, FooterButtonHeight), "View in full"))
                     e.OpenAction();
                 footerX += 148f;
             }
@@ -720,7 +720,7 @@ namespace FictionPrimer
                 // The label depends only on the kind; JumpToTarget still goes to the first target
                 // that holds a Thing.
                 string jumpLabel = e.Kind == EntryKind.Death ? "Jump to grave" : "Jump to pawn";
-                if (Widgets.ButtonText(new Rect(footerX, footerY, 140f, ExCopyButtonHeight), jumpLabel))
+                if (Widgets.ButtonText(new Rect(footerX, footerY, 140f, FooterButtonHeight), jumpLabel))
                 {
                     JumpToTarget(e);
                     // The wall closes after jumping.
@@ -730,7 +730,7 @@ namespace FictionPrimer
             }
 
             // Delete (only for entries backed by a letter).
-            if (e.SourceLetter != null && Widgets.ButtonText(new Rect(footerX, footerY, 140f, ExCopyButtonHeight), "Delete"))
+            if (e.SourceLetter != null && Widgets.ButtonText(new Rect(footerX, footerY, 140f, FooterButtonHeight), "Delete"))
             {
                 // Copied to a local so the confirmation callback keeps the letter that was
                 // clicked. Nothing is removed unless the player confirms.
@@ -775,12 +775,12 @@ namespace FictionPrimer
         {
             try
             {
-                Vector2 latLon = Vector2.zero;
+                Vector2 longLat = Vector2.zero;
                 var map = Find.AnyPlayerHomeMap;
                 if (map != null && Find.WorldGrid != null)
-                    latLon = Find.WorldGrid.LongLatOf(map.Tile);
+                    longLat = Find.WorldGrid.LongLatOf(map.Tile);
 
-                return GenDate.DateFullStringAt(GenDate.TickGameToAbs(e.ArrivalTick), latLon);
+                return GenDate.DateFullStringAt(GenDate.TickGameToAbs(e.ArrivalTick), longLat);
             }
             catch
             {
