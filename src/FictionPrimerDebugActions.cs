@@ -7,6 +7,7 @@
  * each selected pawn to a dry-run or forced-fire method, and then report how many pawns were
  * handed over.
  */
+using System.Collections.Generic;
 using RimWorld;
 using Verse;
 using LudeonTK;
@@ -126,7 +127,7 @@ namespace FictionPrimer
         {
             // An empty selection is rejected the same way as a missing selector, so the loop below
             // always has at least one pawn.
-            System.Collections.Generic.List<Pawn> selPawns = Find.Selector?.SelectedPawns;
+            List<Pawn> selPawns = Find.Selector?.SelectedPawns;
             if (selPawns == null || selPawns.Count == 0)
             {
                 Messages.Message(
@@ -155,7 +156,7 @@ namespace FictionPrimer
         [DebugAction("Fiction Primer", "Classify arrival for selected pawn (dry run)", actionType = DebugActionType.Action, allowedGameStates = AllowedGameStates.PlayingOnMap)]
         public static void ClassifyArrivalForSelected()
         {
-            System.Collections.Generic.List<Pawn> selPawns = Find.Selector?.SelectedPawns;
+            List<Pawn> selPawns = Find.Selector?.SelectedPawns;
             if (selPawns == null || selPawns.Count == 0)
             {
                 Messages.Message("Fiction Primer: select one or more pawns first.", MessageTypeDefOf.RejectInput, false);
@@ -174,7 +175,7 @@ namespace FictionPrimer
         [DebugAction("Fiction Primer", "Force first-impression vignette on selected", actionType = DebugActionType.Action, allowedGameStates = AllowedGameStates.PlayingOnMap)]
         public static void ForceFirstImpression()
         {
-            System.Collections.Generic.List<Pawn> selPawns = Find.Selector?.SelectedPawns;
+            List<Pawn> selPawns = Find.Selector?.SelectedPawns;
             if (selPawns == null || selPawns.Count == 0)
             {
                 Messages.Message("Fiction Primer: select one or more pawns first.", MessageTypeDefOf.RejectInput, false);
@@ -193,7 +194,7 @@ namespace FictionPrimer
         [DebugAction("Fiction Primer", "Mental break dry-run on selected", actionType = DebugActionType.Action, allowedGameStates = AllowedGameStates.PlayingOnMap)]
         public static void MentalBreakDryRun()
         {
-            System.Collections.Generic.List<Pawn> selPawns = Find.Selector?.SelectedPawns;
+            List<Pawn> selPawns = Find.Selector?.SelectedPawns;
             if (selPawns == null || selPawns.Count == 0)
             {
                 Messages.Message("Fiction Primer: select one or more pawns first.", MessageTypeDefOf.RejectInput, false);
